@@ -63,7 +63,7 @@ namespace AlraLix {
 				Require(image.Length>0&&image.Length<=536870912);identity=Identity(image);imageSha=VerifiedAssetCache.HashStream(image,progress);image.Position=0;CheckAlive();
 			}catch{if(image!=null)image.Dispose();image=null;cancellation.Dispose();throw;}}
 		internal static HostSession Open(Action<long,long> progress=null){return new HostSession(progress);}
-		internal string HashImmutable(string path,long size,Action<long,long> progress){lock(gate){CheckAlive();return assets.Hash(path,size,progress);}}
+		internal string HashImmutable(string path,long size,Action<long,long> progress=null){lock(gate){CheckAlive();return assets.Hash(path,size,progress);}}
 		internal long AssetBytesHashed{get{lock(gate){CheckAlive();return assets.BytesHashed;}}}internal string ImageSha{get{lock(gate){CheckAlive();return imageSha;}}}
 		internal CancellationToken Cancellation{get{return cancellationToken;}}
 		/// <summary>

@@ -94,14 +94,20 @@ internal sealed class ClientExecutableCatalog
         // VerifyData below.
         Core.Require(payloadBytes.Length != 0 && payloadBytes.Length <= MetadataLimit &&
             signature.Length >= 64 && signature.Length <= 80);
-        using var key = ECDsa.Create();
+        // BouncyCastle checks the signature: net48 has no SPKI import or DER signature format.
         var spki = Convert.FromBase64String(publicKey);
-        key.ImportSubjectPublicKeyInfo(spki, out var consumed);
+        var info = Org.BouncyCastle.Asn1.X509.SubjectPublicKeyInfo.GetInstance(
+            Org.BouncyCastle.Asn1.Asn1Object.FromByteArray(spki));
+        var key = Org.BouncyCastle.Security.PublicKeyFactory.CreateKey(info)
+            as Org.BouncyCastle.Crypto.Parameters.ECPublicKeyParameters;
+        var verifier = Org.BouncyCastle.Security.SignerUtilities.GetSigner("SHA-256withECDSA");
         // The whole key blob must be consumed and be a 256-bit curve, so trailing data or another
         // key size is refused.
-        Core.Require(consumed == spki.Length && key.KeySize == 256 &&
-            key.VerifyData(payloadBytes, signature, HashAlgorithmName.SHA256,
-                DSASignatureFormat.Rfc3279DerSequence));
+        Core.Require(key != null && info.GetDerEncoded().AsSpan().SequenceEqual(spki) &&
+            key.Parameters.Curve.FieldSize == 256);
+        verifier.Init(false, key);
+        verifier.BlockUpdate(payloadBytes, 0, payloadBytes.Length);
+        Core.Require(verifier.VerifySignature(signature));
         // The payload is parsed only after its signature verifies.
         using var document = JsonDocument.Parse(payloadBytes, new JsonDocumentOptions { MaxDepth = 5 });
         var payload = Fields(document.RootElement, "schema", "channel", "revisions");

@@ -49,7 +49,6 @@ namespace SeltaLix
             MessageBox.Show("GarteNix Launcher is already open. Use the existing window.", "GarteNix", MessageBoxButtons.OK, MessageBoxIcon.Information);
             return 0;
           }
-          Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
           Application.EnableVisualStyles();
           Application.SetCompatibleTextRenderingDefault(false);
           Application.Run(new LauncherForm(true, true));
@@ -76,7 +75,9 @@ namespace SeltaLix
     internal static string NormalName()
     {
       using var identity = WindowsIdentity.GetCurrent();
-      string sid = identity.User?.Value;
+      string sid;
+      // Mono has no SIDs (User throws NotImplementedException); its user name is the per-user key.
+      try { sid = identity.User?.Value; } catch (NotImplementedException) { sid = identity.Name; }
       if (string.IsNullOrEmpty(sid)) { throw new InvalidOperationException("LAUNCHER_USER_IDENTITY_UNAVAILABLE"); }
       // A Global name keyed by the user SID gives one launcher per user across sessions, while
       // different users do not block each other.

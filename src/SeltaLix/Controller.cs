@@ -204,8 +204,8 @@ public sealed class Controller
         // cached metadata is only compared, never rewritten.
         return SelectOfflineCandidate(candidates, liveConfig, item => Run(
             CacheContext(root, item, runningClients),
-            runningClients ? AlraLix.GenerationAction.WhileClientRunning
-                : AlraLix.GenerationAction.VerifyOffline));
+            runningClients ? AlraLix.GenerationAction.VerifyRunning
+                : AlraLix.GenerationAction.VerifyInstalled));
     }
 
     // Offline play is allowed only for the single release whose generation verifies ACTIVE.
@@ -390,8 +390,8 @@ public sealed class Controller
         if (context.Bundle.Offline)
         {
             var offline = Run(context,
-                context.RunningClients ? AlraLix.GenerationAction.WhileClientRunning
-                    : AlraLix.GenerationAction.VerifyOffline);
+                context.RunningClients ? AlraLix.GenerationAction.VerifyRunning
+                    : AlraLix.GenerationAction.VerifyInstalled);
             RequireResult(offline, 20, "ACTIVE", 2);
             Expected(offline.Hashes[0], context.Bundle.Channel.ManifestSha);
             context.UsesLiveConfig = offline.UsesLiveConfig;
@@ -529,7 +529,7 @@ public sealed class Controller
         ClientExecutableUpdate.Apply(context.Root, !context.Bundle.Offline,
             context.RunningClients, progress, cancellation);
         VpsConnectionPolicy.Apply(context.Root, cancellation);
-        var final = Run(context, context.RunningClients ? AlraLix.GenerationAction.WhileClientRunning : AlraLix.GenerationAction.Verify);
+        var final = Run(context, context.RunningClients ? AlraLix.GenerationAction.VerifyRunning : AlraLix.GenerationAction.VerifyActive);
         RequireResult(final, 20, "ACTIVE", 2);
         Expected(final.Hashes[0], context.Bundle.Channel.ManifestSha);
         VpsConnectionPolicy.RequireVps(context.Root);
@@ -562,7 +562,7 @@ public sealed class Controller
             context.RunningClients, progress, cancellation);
         VpsConnectionPolicy.Apply(context.Root, cancellation);
         var final = Run(context, context.RunningClients
-            ? AlraLix.GenerationAction.WhileClientRunning : AlraLix.GenerationAction.Verify);
+            ? AlraLix.GenerationAction.VerifyRunning : AlraLix.GenerationAction.VerifyActive);
         RequireResult(final, 20, "ACTIVE", 2);
         Expected(final.Hashes[0], context.Bundle.Channel.ManifestSha);
         cancellation.ThrowIfCancellationRequested(); Report("Starting game...", phase: LauncherPhase.Starting);
@@ -603,7 +603,7 @@ public sealed class Controller
         Report("Starting game...", phase: LauncherPhase.Starting);
         VpsConnectionPolicy.RequireVps(context.Root);
         var final = Run(context, context.RunningClients
-            ? AlraLix.GenerationAction.WhileClientRunning : AlraLix.GenerationAction.Verify);
+            ? AlraLix.GenerationAction.VerifyRunning : AlraLix.GenerationAction.VerifyActive);
         RequireResult(final, 20, "ACTIVE", 2);
         Expected(final.Hashes[0], context.Bundle.Channel.ManifestSha);
         try
@@ -634,7 +634,7 @@ public sealed class Controller
             return state;
         }
         Require(!context.State.PatchRequired);
-        RequireResult(Run(context, AlraLix.GenerationAction.SetupInitialize),
+        RequireResult(Run(context, AlraLix.GenerationAction.SetupBegin),
             44, "SETUP_READY", 1);
         // The resolution is captured before the setup tool runs, and put back afterwards if the
         // tool changed it. Without a readable resolution, nothing is restored.

@@ -455,7 +455,6 @@ internal sealed partial class LauncherForm : Form
                 {
                     Description = copyDestination ? "Choose where to create a new GarteNix folder. A location outside Program Files is recommended."
                         : "Choose your GarteNix client folder. You can paste its path in the address bar.",
-                    UseDescriptionForTitle = true,
                     ShowNewFolderButton = copyDestination,
                     SelectedPath = copyDestination ? Path.GetDirectoryName(WritableClientCopy.Destination) ?? "" : folder.Text
                 })
@@ -486,7 +485,7 @@ internal sealed partial class LauncherForm : Form
                     }
                     else
                     {
-                        using var picker = new FolderBrowserDialog { Description = "Select another Star Wars Galaxies or SWGEmu installation to get the required game files.", UseDescriptionForTitle = true, ShowNewFolderButton = false };
+                        using var picker = new FolderBrowserDialog { Description = "Select another Star Wars Galaxies or SWGEmu installation to get the required game files.", ShowNewFolderButton = false };
                         if (picker.ShowDialog(this) == DialogResult.OK)
                         {
                             SetModal(0);
@@ -852,14 +851,14 @@ internal sealed partial class LauncherForm : Form
                 m.Result = (nint)(point.X < border ? 16 : point.X >= ClientSize.Width - border ? 17 : 15);
                 return;
             }
-            if (point.X < border) { m.Result = 10; return; }
-            if (point.X >= ClientSize.Width - border) { m.Result = 11; return; }
+            if (point.X < border) { m.Result = (IntPtr)10; return; }
+            if (point.X >= ClientSize.Width - border) { m.Result = (IntPtr)11; return; }
             // The drag strip is the 30-pixel design title bar, scaled to the current height. It
             // stops at design x 1028, where the minimize and close buttons begin, so those buttons
             // still receive clicks.
             if (point.Y >= 0 && point.Y < 30 * ClientSize.Height / DesignHeight && point.X < 1028 * ClientSize.Width / DesignWidth)
             {
-                m.Result = 2;
+                m.Result = (IntPtr)2;
                 return;
             }
         }

@@ -292,7 +292,7 @@ static class OnlineRepairTests
         for (var pass = 0; pass < 2; pass++)
         {
             using var session = new Controller.ReadySession();
-            var controller = new Controller(cancel: token, session: session);
+            var controller = new Controller(null, token, session);
             var state = controller.InspectPlayerFolder(root);
             if (state.Kind != LauncherKind.Play || session.Context == null)
                 throw new InvalidOperationException("SETUP_SAVED_OPTIONS_BLOCKED: " +
@@ -340,7 +340,7 @@ static class OnlineRepairTests
                     "# .include \"user.cfg\""), Encoding.ASCII);
             using (var session = new Controller.ReadySession())
             {
-                var controller = new Controller(cancel: token, session: session);
+                var controller = new Controller(null, token, session);
                 var state = controller.InstallOrUpdate(root);
                 if (state.Kind != LauncherKind.Play || session.Context == null)
                     throw new InvalidOperationException("EXPECTED_READY_WITHOUT_USER_INCLUDE: " +
@@ -362,7 +362,7 @@ static class OnlineRepairTests
         var before = File.ReadAllBytes(receipt);
         {
             using var session = new Controller.ReadySession();
-            if (new Controller(cancel: token, session: session).SetResolution(
+            if (new Controller(null, token, session).SetResolution(
                     root, size).Kind != LauncherKind.Play || session.Context == null ||
                 AlraLix.ResolutionConfig.ReadFolder(root) != size)
             {
@@ -372,7 +372,7 @@ static class OnlineRepairTests
         // A separate session reopens the folder, so the resolution must be stored on disk and not
         // held in the first controller.
         using var reopened = new Controller.ReadySession();
-        if (new Controller(cancel: token, session: reopened).InspectPlayerFolder(root).Kind !=
+        if (new Controller(null, token, reopened).InspectPlayerFolder(root).Kind !=
                 LauncherKind.Play || reopened.Context == null ||
             AlraLix.ResolutionConfig.ReadFolder(root) != size ||
             !before.AsSpan().SequenceEqual(File.ReadAllBytes(receipt)))
@@ -392,7 +392,7 @@ static class OnlineRepairTests
         File.Copy(setup, Path.Combine(root, "SwgClientSetup_r.exe"));
         var size = new System.Drawing.Size(3440, 1440);
         using var session = new Controller.ReadySession();
-        var controller = new Controller(cancel: token, session: session);
+        var controller = new Controller(null, token, session);
         if (controller.SetResolution(root, size).Kind != LauncherKind.Play)
             throw new InvalidOperationException("ADVANCED_NOT_READY");
         // Written into the source folder so whatever drives the setup tool can locate this
@@ -458,7 +458,7 @@ static class OnlineRepairTests
                     a.Name is "bottom.tre" or "data_sku1_07.tre"))
                     using (var file = new FileStream(Path.Combine(root, asset.Name),
                         FileMode.CreateNew, FileAccess.Write, FileShare.None))
-                        DownloadStore.DownloadStock(asset, file, cancel: test.Token);
+                        DownloadStore.DownloadStock(asset, file, null, test.Token);
                 Directory.CreateDirectory(Path.Combine(root, "forcefeedback"));
                 // An unrelated file in the game folder that repair must leave byte-for-byte alone.
                 File.WriteAllText(Path.Combine(root, "Qt5Core.dll"),
@@ -466,7 +466,7 @@ static class OnlineRepairTests
                 File.WriteAllBytes(Path.Combine(root, "s205_r.dll"), [1, 2, 3]);
                 using (var session = new Controller.ReadySession())
                 {
-                    var controller = new Controller(cancel: test.Token, session: session);
+                    var controller = new Controller(null, test.Token, session);
                     var state = controller.InspectPlayerFolder(root);
                     // Inspecting a partial folder repairs it but should stop at Install, not Play.
                     if (state.Kind != LauncherKind.Install)
@@ -526,8 +526,8 @@ static class OnlineRepairTests
                 // and reaches Play.
                 File.Delete(Path.Combine(root, "patch_sku1_14_00.tre"));
                 using (var repaired = new Controller.ReadySession())
-                    if (new Controller(cancel: test.Token,
-                            session: repaired).InspectPlayerFolder(root).Kind !=
+                    if (new Controller(null, test.Token,
+                            repaired).InspectPlayerFolder(root).Kind !=
                             LauncherKind.Play || repaired.Context == null)
                         throw new InvalidOperationException(
                             "EXPECTED_READY_AFTER_ENROLLED_REPAIR");

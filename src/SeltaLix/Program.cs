@@ -117,7 +117,7 @@ internal static class DownloadStore {
         using var rootAnchor = Anchor(root);
         // Holding the exclusive client lock for the whole download keeps launch and other updates
         // out while files change under the root.
-        using var lifecycle = LaunchSafety.AcquireClientLock(root, exclusive: true);
+        using var lifecycle = LaunchSafety.AcquireClientLock(root, createIfMissing: true);
         // A file already installed under the root that matches the pin needs no download. A file
         // that is present but does not match throws DOWNLOAD_CONFLICT instead of being replaced.
         if (Existing(Path.Combine(root, pin.Name), pin, cancellation, progress)) {
