@@ -32,7 +32,6 @@
 #include <mono/metadata/assembly.h>
 #include <mono/metadata/appdomain.h>
 #include <mono/metadata/class.h>
-#include <mono/metadata/environment.h>
 #include <mono/metadata/loader.h>
 #include <mono/metadata/mono-config.h>
 #include <mono/utils/mono-error.h>
@@ -372,8 +371,8 @@ int main(int argc, char **argv)
 	if (length < 0) die("/proc/self/exe");
 	self[length] = 0;
 	strcpy(base, self);
-	*strrchr(base, '/') = 0;
-	snprintf(config, sizeof config, "%s/GarteNix.exe.config", base);
+	strrchr(base, '/')[1] = 0;
+	snprintf(config, sizeof config, "%sGarteNix.exe.config", base);
 
 	/* The payload sits just before the trailer at the end of this file. */
 	FILE *image = fopen("/proc/self/exe", "rb");
@@ -415,5 +414,5 @@ int main(int argc, char **argv)
 	argv[0] = self;
 	int result = mono_jit_exec(domain, assembly, argc, argv);
 	mono_jit_cleanup(domain);
-	return result == 0 ? mono_environment_exitcode_get() : result;
+	return result;
 }
