@@ -47,7 +47,6 @@
 #define ERROR_NOT_ENOUGH_MEMORY 8
 #define ERROR_INVALID_PARAMETER 87
 #define ERROR_INSUFFICIENT_BUFFER 122
-#define ERROR_CANT_RESOLVE_FILENAME 1921
 #define GENERIC_READ 0x80000000u
 #define OPEN_EXISTING 3
 #define FILE_FLAG_BACKUP_SEMANTICS 0x02000000u
@@ -185,27 +184,22 @@ EXPORT uint32_t WaitForSingleObject(intptr_t handle, uint32_t milliseconds)
 
 /* Full image path from /proc/<pid>/exe, in characters; size is the buffer capacity on input
  * and the length written (without the terminator) on output. */
-static int32_t image_name(intptr_t handle, uint16_t *buffer, uint32_t *size)
+EXPORT int32_t QueryFullProcessImageNameW(intptr_t process, uint32_t flags, uint16_t *path, uint32_t *size)
 {
-	pid_t pid = handle_pid(handle);
+	if (flags != 0) return fail(ERROR_INVALID_PARAMETER);
+	pid_t pid = handle_pid(process);
 	if (pid < 0) return fail(ERROR_INVALID_HANDLE);
 	char link[64], target[PATH_MAX + 1];
 	snprintf(link, sizeof link, "/proc/%d/exe", (int)pid);
 	ssize_t length = readlink(link, target, PATH_MAX);
 	if (length < 0) return fail(win32_error(errno));
 	target[length] = 0;
-	if (!still(handle, pid)) return fail(ERROR_INVALID_HANDLE);
-	size_t units = utf16_from_utf8(target, buffer, *size);
+	if (!still(process, pid)) return fail(ERROR_INVALID_HANDLE);
+	size_t units = utf16_from_utf8(target, path, *size);
 	if (units >= *size) return fail(ERROR_INSUFFICIENT_BUFFER);
-	buffer[units] = 0;
+	path[units] = 0;
 	*size = (uint32_t)units;
 	return 1;
-}
-
-EXPORT int32_t QueryFullProcessImageNameW(intptr_t process, uint32_t flags, uint16_t *path, uint32_t *size)
-{
-	if (flags != 0) return fail(ERROR_INVALID_PARAMETER);
-	return image_name(process, path, size);
 }
 
 /* Boot time in nanoseconds since 1970 (wall clock less time since boot), read once: start times
@@ -295,11 +289,11 @@ EXPORT intptr_t CreateFileW(const uint16_t *name, uint32_t access, uint32_t shar
 	if (!name || disposition != OPEN_EXISTING || (access & ~GENERIC_READ)) { errno = ERROR_INVALID_PARAMETER; return INVALID_HANDLE; }
 	char *path = utf8_from_utf16(name);
 	if (!path) { errno = ERROR_NOT_ENOUGH_MEMORY; return INVALID_HANDLE; }
+	/* With FILE_FLAG_OPEN_REPARSE_POINT a link itself is opened, as O_PATH | O_NOFOLLOW does. */
 	int mode = (access ? O_RDONLY : O_PATH) | O_CLOEXEC | ((flags & FILE_FLAG_OPEN_REPARSE_POINT) ? O_NOFOLLOW : 0);
 	int fd = open(path, mode);
 	int error = errno;
 	free(path);
-	if (fd < 0 && error == ELOOP && (flags & FILE_FLAG_OPEN_REPARSE_POINT)) { errno = ERROR_CANT_RESOLVE_FILENAME; return INVALID_HANDLE; }
 	if (fd < 0) { errno = win32_error(error); return INVALID_HANDLE; }
 	struct stat st;
 	/* Windows opens a folder only with FILE_FLAG_BACKUP_SEMANTICS. */
