@@ -117,9 +117,9 @@ namespace LantaBex
         {
             public Release release; public byte[] m; public int reads; public byte[] pointer, guard;
             internal byte[] Guard(string policy, int seq = 1)
-            { return Json(new { schema = "gartenix-channel-approval-v5", sequence = seq, manifest_sha256 = release.ManifestSha, archive_set_sha256 = Core.ArchiveSetSha(release), previous_pointer_sha256 = Zero, approval_policy_sha256 = policy, owner_actor_sha256 = A, policy_actor_sha256 = B, artifact_actor_sha256 = A, external_authority = "synthetic-authority", channel = "alpha", source_type = "public-clean-only", publication_class = "approved-current-release", reachability_kind = "complete-set-order-retirements-and-exclusions-verified", update_compatibility = "multi-tre-install-update-offline-rollback", attestation = "not-attested", delegated_authority = true, inclusion_checked = true }); }
+            { return Json(new { schema = "gartenix-channel-approval-v5", sequence = seq, manifest_sha256 = release.ManifestSha, archive_set_sha256 = Core.ArchiveSetSha(release), predecessor_manifest_sha256 = Zero, policy_sha256 = policy, coverage_evidence_sha256 = A, runtime_evidence_sha256 = B, staging_guard_sha256 = A, approval_id = "synthetic-authority", channel = "alpha", audience = "public-clean-only", scope = "approved-current-release", validation = "complete-set-order-retirements-and-exclusions-verified", runtime_validation = "multi-tre-install-update-offline-rollback", server_retirement = "not-attested", channel_activation_allowed = true, gunslinger_publication_held = true }); }
             internal byte[] Pointer(byte[] guard, int seq = 1)
-            { return Json(new { schema = "gartenix-channel-v2", release_id = release.ReleaseId, manifest_key = "https://releases.example/releases/" + release.ReleaseId + "/" + release.ManifestSha + "/manifest.json", manifest_sha256 = release.ManifestSha, manifest_size = m.Length, sequence = seq, previous_pointer_sha256 = seq == 1 ? Zero : B, publication_guard_sha256 = Core.Hash(guard) }); }
+            { return Json(new { schema = "gartenix-channel-v2", release_id = release.ReleaseId, manifest_url = "https://releases.example/releases/" + release.ReleaseId + "/" + release.ManifestSha + "/manifest.json", manifest_sha256 = release.ManifestSha, manifest_size = m.Length, sequence = seq, previous_pointer_sha256 = seq == 1 ? Zero : B, guard_sha256 = Core.Hash(guard) }); }
             internal byte[] Fetch(string key, int max)
             {
                 reads++;
@@ -135,9 +135,9 @@ namespace LantaBex
             try {
                 TestState st = new TestState();
                 string case1 = "lab_custom_authority_" + A.Substring(0, 12) + ".tre";
-                st.m = Json(new { schema = "gartenix-tre-release-v2", release_id = "set-authority", version = "alpha", previous_release_id = Zero, trees = new[] { new { name = case1, size = 7, sha256 = A, key = "objects/" + A + "/" + case1 } }, stable_tres = new[] { case1 }, retired_tres = Array.Empty<string>() });
+                st.m = Json(new { schema = "gartenix-tre-release-v2", release_id = "set-authority", channel = "alpha", predecessor_manifest_sha256 = Zero, files = new[] { new { name = case1, size = 7, sha256 = A, key = "objects/" + A + "/" + case1 } }, load_order = new[] { case1 }, retire = Array.Empty<string>() });
                 st.release = Core.Parse(st.m, Core.Hash(st.m));
-                st.guard = st.Guard(""); st.pointer = st.Pointer(st.guard);
+                st.guard = st.Guard(Core.SetPolicySha); st.pointer = st.Pointer(st.guard);
                 st.reads = 0; ChannelApproval approval = ChannelAuthority.Confirm(st.m, st.guard, LegacyPolicy, st.Fetch);
                 Core.Require(st.reads == 4 && approval.ArchiveSha == Core.ArchiveSetSha(st.release));
                 AuthorityLedger ledger = new AuthorityLedger(root, A, LegacyPolicy, () => { });
@@ -151,12 +151,12 @@ namespace LantaBex
                 Core.Require(legacyRefused);
                 string dir = Path.Combine(root, ".elder-channel-authority-v1");
                 for (int s = 2; s <= 512; s++) {
-                    byte[] g = st.Guard("", s), p = st.Pointer(g, s);
+                    byte[] g = st.Guard(Core.SetPolicySha, s), p = st.Pointer(g, s);
                     string e = Path.Combine(dir, s + "-" + st.release.ManifestSha); Directory.CreateDirectory(e);
                     File.WriteAllBytes(Path.Combine(e, "pointer.json"), p); File.WriteAllBytes(Path.Combine(e, "manifest.json"), st.m);
                     File.WriteAllBytes(Path.Combine(e, "publication-guard.json"), g); File.WriteAllText(Path.Combine(e, "committed.txt"), "EH_CHANNEL_AUTHORITY_V1\n" + A + "\n" + LegacyPolicy + "\n" + Core.Hash(p) + "\n" + Core.Hash(st.m) + "\n" + Core.Hash(g) + "\n", new UTF8Encoding(false));
                 }
-                st.guard = st.Guard("", 513); st.pointer = st.Pointer(st.guard, 513);
+                st.guard = st.Guard(Core.SetPolicySha, 513); st.pointer = st.Pointer(st.guard, 513);
                 approval = ChannelAuthority.Confirm(st.m, st.guard, LegacyPolicy, st.Fetch); bool capacityRefused = false;
                 try { ledger.CommitConfirmed(st.pointer, st.m, st.guard, approval); }
                 catch (InvalidOperationException x) { capacityRefused = x.Message == "AUTHORITY_CAPACITY_REVIEW_REQUIRED"; }

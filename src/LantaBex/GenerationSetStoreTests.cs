@@ -23,24 +23,23 @@ internal static class GenerationSetStoreTests
         return new() { Name = "lab_custom_" + token + "_" + sha[..12] + ".tre", Sha = sha, Size = token.Length, Key = "objects/" + sha + "/lab_custom_" + token + "_" + sha[..12] + ".tre" };
     }
     /// <summary>
-    /// Manifests are serialized from anonymous objects. The legacy form uses "archive" and the v1
-    /// format with no retired list, and the set form uses "archives" with an explicit cfgOrder and
-    /// retired list.
+    /// Manifests are serialized from anonymous objects. The legacy form is the v1 format with no
+    /// retire list, and the set form adds an explicit load_order and retire list.
     /// </summary>
     private static byte[] Manifest(ArchiveEntry[] files, bool legacy = false, string[] retired = null)
     {
         return legacy
             ? JsonSerializer.SerializeToUtf8Bytes(new
             {
-                format = "gartenix-tre-release-v1", releaseId = "legacy", channel = "alpha",
-                archive = files.Select(f => new { name = f.Name, size = f.Size, sha = f.Sha, key = f.Key }),
-                cfgOrder = files.Select(f => f.Name)
+                schema = "gartenix-tre-release-v1", release_id = "legacy", channel = "alpha",
+                files = files.Select(f => new { name = f.Name, size = f.Size, sha256 = f.Sha, key = f.Key }),
+                load_order = files.Select(f => f.Name)
             })
             : JsonSerializer.SerializeToUtf8Bytes(new
             {
-                format = "gartenix-tre-release-v2", releaseId = "set-store", channel = "alpha", previousManifestSha = A,
-                archives = files.Select(f => new { name = f.Name, size = f.Size, sha = f.Sha, key = f.Key }),
-                cfgOrder = files.Select(f => f.Name), retired = retired ?? Array.Empty<string>()
+                schema = "gartenix-tre-release-v2", release_id = "set-store", channel = "alpha", predecessor_manifest_sha256 = A,
+                files = files.Select(f => new { name = f.Name, size = f.Size, sha256 = f.Sha, key = f.Key }),
+                load_order = files.Select(f => f.Name), retire = retired ?? Array.Empty<string>()
             });
     }
     /// <summary>

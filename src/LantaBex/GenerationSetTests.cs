@@ -30,21 +30,21 @@ internal static class GenerationSetTests
     private static byte[] Manifest(ArchiveEntry[] files, string[] order = null, string[] retire = null, string previous = null) =>
         JsonSerializer.SerializeToUtf8Bytes(new
         {
-            format = "gartenix-tre-release-v2", releaseId = "set-test", channel = "alpha",
-            previousManifestSha = previous ?? Zero,
-            archives = files.Select(f => new { name = f.Name, size = f.Size, sha = f.Sha, key = f.Key }),
-            cfgOrder = order ?? files.Select(f => f.Name).ToArray(), retired = retire ?? Array.Empty<string>()
+            schema = "gartenix-tre-release-v2", release_id = "set-test", channel = "alpha",
+            predecessor_manifest_sha256 = previous ?? Zero,
+            files = files.Select(f => new { name = f.Name, size = f.Size, sha256 = f.Sha, key = f.Key }),
+            load_order = order ?? files.Select(f => f.Name).ToArray(), retire = retire ?? Array.Empty<string>()
         });
     private static Release Parse(byte[] b) => Core.Parse(b, Core.Hash(b));
     private static byte[] Guard(Release r, string digest = null) => JsonSerializer.SerializeToUtf8Bytes(new
     {
-        format = "gartenix-channel-approval-v5", releaseSchema = 2, manifestSha = r.ManifestSha,
-        archiveSha = digest ?? Core.ArchiveSetSha(r), predecessorManifestSha = r.PredecessorManifestSha,
-        publisherKeySha = A, approvalSha = A, publicKeyBlobSha = B, publicKeyInstruction = C, channel = "set-test",
-        archiveSelection = "alpha", archiveScope = "public-clean-only",
-        capabilityProfile = "approved-current-release", permissionModel = "complete-set-order-retirements-and-exclusions-verified",
-        runtimeAcceptance = "multi-tre-install-update-offline-rollback", platformSignature = "not-attested",
-        accountRequired = true, fundsUnattended = true
+        schema = "gartenix-channel-approval-v5", sequence = 2, manifest_sha256 = r.ManifestSha,
+        archive_set_sha256 = digest ?? Core.ArchiveSetSha(r), predecessor_manifest_sha256 = r.PredecessorManifestSha,
+        policy_sha256 = A, coverage_evidence_sha256 = A, runtime_evidence_sha256 = B, staging_guard_sha256 = C, approval_id = "set-test",
+        channel = "alpha", audience = "public-clean-only",
+        scope = "approved-current-release", validation = "complete-set-order-retirements-and-exclusions-verified",
+        runtime_validation = "multi-tre-install-update-offline-rollback", server_retirement = "not-attested",
+        channel_activation_allowed = true, gunslinger_publication_held = true
     });
 
     internal static int Run()
@@ -58,7 +58,7 @@ internal static class GenerationSetTests
         Check(set.IsSet && Core.Archives(set).Length == 1 && Core.Archives(multi).Length == 2);
         Check(Core.ArchiveSetSha(set) != Core.ArchiveSetSha(multi));
         Release reordered = Parse(Manifest(new[] { one, two }, new[] { two.Name, one.Name }));
-        // cfgOrder controls archive order, and the set digest depends on that order, not only on
+        // load_order controls archive order, and the set digest depends on that order, not only on
         // membership.
         Check(Core.Archives(reordered)[0].Name == two.Name && Core.ArchiveSetSha(reordered) != Core.ArchiveSetSha(multi));
         Core.ValidateSetTransition(set, multi); Check(true);
@@ -68,7 +68,7 @@ internal static class GenerationSetTests
         // accepted.
         Release cleanup = Parse(Manifest(new[] { one, three }, null, new[] { two.Name }, C));
         Core.ValidateSetTransition(set, cleanup); Check(true);
-        // Dropping an archive without listing it in retired is refused, whether going back to the
+        // Dropping an archive without listing it in retire is refused, whether going back to the
         // smaller set or swapping in a different file.
         Refuse(() => Core.ValidateSetTransition(multi, set));
         Refuse(() => Core.ValidateSetTransition(multi, Parse(Manifest(new[] { one, three }))));
@@ -145,7 +145,7 @@ internal static class GenerationSetTests
         // those fields.
         string canonical = "EH_GENERATION_V1\n" + Zero + "\n" + A + "\n" + B + "\n" + C + "\n" + Core.Hash(depot) + "\n" + Core.Hash(desired) + "\n" + one.Name + "\n" + one.Sha + "\n7\n";
         Check(Encoding.ASCII.GetString(old.Receipt) == canonical + Core.Hash(Encoding.ASCII.GetBytes(canonical)) + "\n");
-        Release oldFormat = Parse(JsonSerializer.SerializeToUtf8Bytes(new { format = "gartenix-tre-release-v1", releaseId = "legacy", channel = "alpha", archive = new[] { new { name = one.Name, size = one.Size, sha = one.Sha, key = one.Key } }, cfgOrder = new[] { one.Name } }));
+        Release oldFormat = Parse(JsonSerializer.SerializeToUtf8Bytes(new { schema = "gartenix-tre-release-v1", release_id = "legacy", channel = "alpha", files = new[] { new { name = one.Name, size = one.Size, sha256 = one.Sha, key = one.Key } }, load_order = new[] { one.Name } }));
         // A v1 manifest is not a set, yet it can still move to a v2 set.
         Check(!oldFormat.IsSet && Core.Archives(oldFormat).Length == 1); Core.ValidateSetTransition(oldFormat, multi); Check(true);
         return checks;

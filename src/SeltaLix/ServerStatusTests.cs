@@ -22,8 +22,8 @@ internal static class ServerStatusTests
                 schema = "gartenix-server-status-v1",
                 server = "gartenix",
                 status = value,
-                checkedAt = checkedAt ?? now,
-                cacheSeconds = 45,
+                checked_at = checkedAt ?? now,
+                valid_for_seconds = 45,
                 source = "core3-native"
             });
 
@@ -35,10 +35,10 @@ internal static class ServerStatusTests
         // reads as Unavailable.
         foreach (var value in new[] { "unknown", "ONLINE", "up", "starting" })
             Need(ServerStatusClient.Parse(Doc(value), now) == ServerAvailability.Unavailable);
-        // A report checked 46 seconds ago is past the 45-second cacheSeconds window and must not
+        // A report checked 46 seconds ago is past the 45-second valid_for_seconds window and must not
         // count as online.
         Need(ServerStatusClient.Parse(Doc("online", now.AddSeconds(-46)), now) == ServerAvailability.Unavailable);
-        // A checkedAt 31 seconds in the future is refused as well, so clock skew in that direction
+        // A checked_at 31 seconds in the future is refused as well, so clock skew in that direction
         // has a limit.
         Need(ServerStatusClient.Parse(Doc("online", now.AddSeconds(31)), now) == ServerAvailability.Unavailable);
         // A 1025-byte body is refused before parsing, whatever it holds.
@@ -56,7 +56,7 @@ internal static class ServerStatusTests
             Need(ServerStatusClient.Parse(System.Text.Encoding.UTF8.GetBytes(bad), now) ==
                  ServerAvailability.Unavailable);
 
-        HttpResponseMessage Response(string uri = "https://status.game-server.example/status/v1")
+        HttpResponseMessage Response(string uri = "https://status.gameserver.example/status/v1")
         {
             var response = new HttpResponseMessage(HttpStatusCode.OK)
             {
