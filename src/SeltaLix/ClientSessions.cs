@@ -351,6 +351,7 @@ internal static class ClientSessionsTests
         // Exact policy is tested before, independently of, the expensive OS-backed admission.
         Refuse(() => ClientSessions.EnsureCapacity(ClientSessions.Maximum), ClientSessions.LimitMessage);
         ClientSessions.EnsureCapacity(2);
+        if (Path.DirectorySeparatorChar != '\\') { Console.WriteLine("SKIP real-session processes: client roots need a Windows drive path and the probes a cross-process named event"); return; }
         var hook = Environment.GetEnvironmentVariable("EH_SESSION_PROBE_EXE");
         if (string.IsNullOrEmpty(hook)) { Console.WriteLine("SKIP real-session processes: EH_SESSION_PROBE_EXE not provided (courtesy message checked)"); return; }
         Need(File.Exists(hook) && Path.GetFileName(hook) == "SWGEmu.exe");

@@ -144,6 +144,25 @@ static class InstalledDownloadTests
             string cache = Path.Combine(root, "gartenix-update-cache");
             File.WriteAllBytes(firstFile, b); File.WriteAllBytes(secondFile, c);
             List<LauncherProgress> events = [];
+            // The first pass puts a path escape in the load order; the second sets single-file
+            // fields on a set plan that has no file list.
+            foreach (bool extra in new[] { false, true })
+            {
+                Release invalid = Plan();
+                if (extra)
+                {
+                    invalid.Files = null; invalid.Name = first.Name; invalid.Sha = first.Sha;
+                    invalid.Size = first.Size; invalid.Key = first.Key;
+                }
+                else invalid.LoadOrder = [first.Name, "../escape.tre"];
+                events.Clear();
+                Reject(() => DownloadStore.Download(
+                    root, invalid, new InlineProgress(events.Add), CancellationToken.None));
+                // A plan that fails validation must be refused before any progress is reported or
+                // anything is written.
+                Need(events.Count == 0 && !Directory.Exists(cache));
+            }
+            if (Path.DirectorySeparatorChar != '\\') { Console.WriteLine("SKIP installed multi-TRE download: archive reuse and cancellation need a Windows drive path"); return; }
             DownloadStore.Download(root, Plan(), new InlineProgress(events.Add), CancellationToken.None);
             LauncherProgress[] repairs = [.. events.Where(x => x.Message.StartsWith(
                 "Installed archive verified.", StringComparison.Ordinal))];
@@ -195,24 +214,6 @@ static class InstalledDownloadTests
                         == (cancelAt == 3 ? 1 : 2)
                     && events.All(x => x.Phase != LauncherPhase.Downloading)
                     && !Directory.Exists(cache));
-            }
-            // The first pass puts a path escape in the load order; the second sets single-file
-            // fields on a set plan that has no file list.
-            foreach (bool extra in new[] { false, true })
-            {
-                Release invalid = Plan();
-                if (extra)
-                {
-                    invalid.Files = null; invalid.Name = first.Name; invalid.Sha = first.Sha;
-                    invalid.Size = first.Size; invalid.Key = first.Key;
-                }
-                else invalid.LoadOrder = [first.Name, "../escape.tre"];
-                events.Clear();
-                Reject(() => DownloadStore.Download(
-                    root, invalid, new InlineProgress(events.Add), CancellationToken.None));
-                // A plan that fails validation must be refused before any progress is reported or
-                // anything is written.
-                Need(events.Count == 0 && !Directory.Exists(cache));
             }
         }
         finally { Directory.Delete(root, true); }

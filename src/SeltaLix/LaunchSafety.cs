@@ -387,7 +387,7 @@ internal static class LaunchSafetyTests
     {
         var startInfo = LaunchSafety.PinnedStartInfo(
             @"C:\Program Files (x86)\StarWarsGalaxies", "SWGEmu.exe");
-        Need(startInfo.FileName == @"C:\Program Files (x86)\StarWarsGalaxies\SWGEmu.exe" &&
+        Need(startInfo.FileName == Path.Combine(@"C:\Program Files (x86)\StarWarsGalaxies", "SWGEmu.exe") &&
             startInfo.WorkingDirectory == @"C:\Program Files (x86)\StarWarsGalaxies" &&
             !startInfo.UseShellExecute);
         Need(startInfo.ArgumentList.SequenceEqual(["--", "-s", "SwgClient", "allowMultipleInstances=true"]));
@@ -461,6 +461,10 @@ internal static class LaunchSafetyTests
         Directory.CreateDirectory(temp);
         try
         {
+            LaunchSafety.EnsureNoLinks(Path.Combine(temp, "not-created", "child"), missingLeaf: true);
+            Refuses(() => LaunchSafety.EnsureNoLinks(Path.Combine(temp, "not-created", "child")));
+            Refuses(() => LaunchSafety.LaunchGame(temp, new string('a', 64), new LantaBex.Release()));
+            if (Path.DirectorySeparatorChar != '\\') { Console.WriteLine("SKIP launch safety: file leases, client lock and game admission need a Windows drive path"); return; }
             var root = LaunchSafety.AdmitRoot(temp);
             var file = Path.Combine(root, "fixture.bin");
             var bytes = new byte[] { 1, 2, 3, 4 };
@@ -483,8 +487,6 @@ internal static class LaunchSafetyTests
             }
             using (var reacquired = LaunchSafety.AcquireClientLock(root, createIfMissing: true))
                 Need(reacquired.Length == 1);
-            LaunchSafety.EnsureNoLinks(Path.Combine(root, "not-created", "child"), missingLeaf: true);
-            Refuses(() => LaunchSafety.EnsureNoLinks(Path.Combine(root, "not-created", "child")));
             Refuses(() => { using var missingGame = LaunchSafety.LeaseAdmittedGame(root, false); });
             var sameSize = new byte[22061142];
             var gamePath = Path.Combine(root, "SWGEmu.exe");
@@ -500,7 +502,6 @@ internal static class LaunchSafetyTests
             }
             File.Delete(gamePath);
             Console.WriteLine("PASS executable diagnostics: unrecognized same-size client reports its own file ID");
-            Refuses(() => LaunchSafety.LaunchGame(root, new string('a', 64), new LantaBex.Release()));
         }
         finally { Directory.Delete(temp, recursive: true); }
     }

@@ -325,6 +325,12 @@ namespace SeltaLix
       File.WriteAllBytes(archive, new byte[800000]);
       FileAttributes original = File.GetAttributes(archive) | FileAttributes.ReadOnly;
       File.SetAttributes(archive, original);
+      if (Path.DirectorySeparatorChar != '\\')
+      {
+        Check(WritableClientCopy.IsCleanSource(source));
+        Console.WriteLine("SKIP Windows access recovery: ACL denial, client and profile copies and client locks need a Windows drive path");
+        File.SetAttributes(archive, FileAttributes.Normal); Directory.Delete(tree, true); return;
+      }
       var info = new DirectoryInfo(source);
       var security = info.GetAccessControl(System.Security.AccessControl.AccessControlSections.Access);
       try
