@@ -103,6 +103,7 @@ namespace AlraLix {
         for (int i = 0; i < 4; i++) using (FileStream one = File.OpenRead(asset)) Need(Convert.ToHexString(SHA256.HashData(one)).ToLowerInvariant() == sha);
         double repeated = baseline.Elapsed.TotalMilliseconds; baseline.Restart();
         VerifiedAssetCache cache = new VerifiedAssetCache();
+        if (Path.DirectorySeparatorChar != '\\') { cache.Dispose(); Refuse<ObjectDisposedException>(delegate { cache.Hash(asset, data.LongLength, null); }); Console.WriteLine("SKIP immutable asset read leases: leased hashing needs a Windows drive path"); return; }
         try {
           long latest = -1; Need(cache.Hash(asset, data.LongLength, delegate(long done, long total) { Need(total == data.LongLength && done >= 0 && done <= total); latest = done; }) == sha && latest == data.LongLength);
           for (int i = 0; i < 3; i++) Need(cache.Hash(asset, data.LongLength, null) == sha);

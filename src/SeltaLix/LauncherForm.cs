@@ -191,6 +191,15 @@ internal sealed partial class LauncherForm : Form
         // selected.
         if (selected.Length != 0 || busy || modal != 1 || state.Kind != LauncherKind.Unknown || rememberFolder) throw new InvalidOperationException("UI_INITIAL_STATE");
         if (buttons.Count != 15 || !folder.Visible || news.Visible || buttons[6].Visible || !buttons[11].Visible) throw new InvalidOperationException("UI_INITIAL_CONTROLS");
+        // Folder view validation: each refused path keeps the view open with its own message.
+        foreach (var (typed, error) in new[] { ("", "Choose a folder or enter its path first."), (@"\\server\share\client", "Choose a local client folder using its full drive path."), (@"C:\GarteNix-missing-" + Guid.NewGuid().ToString("N"), "That folder could not be found. Check the path and try again.") })
+        {
+            if (typed.StartsWith("C:", StringComparison.Ordinal) && Path.DirectorySeparatorChar != '\\') { Console.WriteLine("SKIP folder view validation: a missing folder needs a Windows drive path"); continue; }
+            folder.Text = typed; ActAsync(11).GetAwaiter().GetResult();
+            if (folderError != error || modal != 1 || selected.Length != 0) throw new InvalidOperationException("UI_FOLDER_VALIDATION");
+        }
+        folder.Text = "";
+        Console.WriteLine("PASS folder view validation: empty, non-drive and missing folders stay in the folder view with their message");
         SetCaptureSizeForTests();
         LauncherState savedState = state;
         bool savedBusy = busy;

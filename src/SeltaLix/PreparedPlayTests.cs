@@ -79,6 +79,7 @@ internal static partial class PreparedPlayTests
                 // Cancellation before any write must leave no .gartenix-before-vps backup behind.
                 Need(!File.Exists(Path.Combine(workspace, "swgemu_login.cfg.gartenix-before-vps")));
             }
+            if (Path.DirectorySeparatorChar != '\\') { Console.WriteLine("SKIP prepared PLAY and fixed VPS connection: applying the policy and leasing archives need a Windows drive path"); return; }
             VpsConnectionPolicy.Apply(workspace, CancellationToken.None);
             VpsConnectionPolicy.RequireVps(workspace);
             Need(Core.Hash(File.ReadAllBytes(configuration)) == Core.Hash(vps)

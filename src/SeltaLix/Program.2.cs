@@ -110,6 +110,14 @@ static class MultiTreControllerTests
         Directory.CreateDirectory(root);
         try
         {
+            using var cancel = new CancellationTokenSource();
+            // The token is already cancelled, so leasing must stop before it produces leases.
+            cancel.Cancel();
+            Reject(() =>
+            {
+                using var _ = LaunchSafety.LeaseArchives(root, pins, cancel.Token);
+            });
+            if (Path.DirectorySeparatorChar != '\\') { Console.WriteLine("SKIP multi-TRE controller: archive leases need a Windows drive path"); return; }
             // Later paths are built from the admitted root name instead of the raw temp path.
             var rootName = LaunchSafety.AdmitRoot(root);
             File.WriteAllBytes(Path.Combine(rootName, baseFile.Name), [1, 2, 3]);
@@ -133,13 +141,6 @@ static class MultiTreControllerTests
             using (var stream = new FileStream(Path.Combine(rootName, baseFile.Name),
                 FileMode.Open, FileAccess.Write, FileShare.None))
                 Need(stream.Length == 3);
-            using var cancel = new CancellationTokenSource();
-            // The token is already cancelled, so leasing must stop before it produces leases.
-            cancel.Cancel();
-            Reject(() =>
-            {
-                using var _ = LaunchSafety.LeaseArchives(rootName, pins, cancel.Token);
-            });
         }
         finally
         {
@@ -434,6 +435,7 @@ static class OnlineRepairTests
     internal static void Run()
     {
         // Downloads real data and takes minutes, so it only runs when asked for explicitly.
+        if (Path.DirectorySeparatorChar != '\\') { Console.WriteLine("SKIP online stock repair: installing a client folder to PLAY needs a Windows drive path"); return; }
         if (Environment.GetEnvironmentVariable("EH_STOCK_REPAIR_QA") != "1") return;
         var root = Directory.CreateTempSubdirectory("EH-retail-install-").FullName;
         try
