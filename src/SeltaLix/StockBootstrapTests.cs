@@ -131,7 +131,7 @@ internal static class StockRepair
     /// then the usual install places. Duplicates, the target itself and missing folders are
     /// dropped.
     /// </summary>
-    internal static IEnumerable<string> Sources(string target, string? chosen)
+    internal static IEnumerable<string> Sources(string target, string? chosen = null)
     {
         var values = new List<string>();
         if (!string.IsNullOrWhiteSpace(chosen))
@@ -211,8 +211,8 @@ internal static class StockRepair
         string target,
         AlraLix.StockIssue[] issues,
         IEnumerable<string> sources,
-        IProgress<LauncherProgress>? progress,
-        CancellationToken token)
+        IProgress<LauncherProgress>? progress = null,
+        CancellationToken token = default)
     {
         var sourceArray = sources.Distinct(StringComparer.OrdinalIgnoreCase).ToArray();
         var unresolved = new List<AlraLix.StockIssue>();
