@@ -10,6 +10,7 @@ namespace AlraLix {
  using(var host=HostSession.Open()){
 	EngineOperation.TestPublicDirectoryAdmission(host);EngineOperation.TestPublicConfigAdmission(host);
 	if(!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("EH_STOCK_CONFIG_FIXTURE")))EngineOperation.TestUserIncludeToggleRegression(host);
+	StockRepairTests.Run(host);var split=System.IO.Path.Combine(AppContext.BaseDirectory,"GarteNix.exe");var native=System.IO.Path.DirectorySeparatorChar=='\\';using(var child=System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(native?split:"mono",(native?"":"\""+split+"\" ")+"--rejected-host-selftest"){UseShellExecute=false})){child.WaitForExit();Check(child.ExitCode==0);}
 	Check(host.ImageSha.Length==64);host.CheckAlive();Check(!host.Cancellation.IsCancellationRequested);
 	var firstOut=new System.IO.StringWriter();var secondOut=new System.IO.StringWriter();
 	using(var first=new EngineOperation(host,firstOut))using(var second=new EngineOperation(host,secondOut)){

@@ -193,7 +193,9 @@ internal static class StockRepairTests
             var unrelatedLaunchpad = Path.Combine(root, "Qt5Core.dll");
             File.WriteAllText(unrelatedLaunchpad, "separate launchpad version");
             File.WriteAllText(Path.Combine(root, "SwgClientSetup_r.exe"), "unrelated setup build");
-            Check(!SeltaLix.LaunchSafety.SetupAvailable(Path.Combine(root, "SwgClientSetup_r.exe")));
+            // Leases, the setup-tool check and restores admit only Windows drive paths.
+            var drivePaths = Path.DirectorySeparatorChar == '\\';
+            if (drivePaths) Check(!SeltaLix.LaunchSafety.SetupAvailable(Path.Combine(root, "SwgClientSetup_r.exe")));
             // Pins the archive count at 51, so adding or dropping a .tre entry in Game also means
             // updating this test.
             Check(StockAssets.Game.Count(x => x.Name.EndsWith(".tre", StringComparison.Ordinal)) == 51);
@@ -223,6 +225,7 @@ internal static class StockRepairTests
             // temp tree so the test touches only its own files.
             var sources = SeltaLix.StockRepair.Sources(root).Where(p => p.StartsWith(temp, StringComparison.OrdinalIgnoreCase)).ToArray();
             Check(sources.Contains(sibling) && sources.Contains(section));
+            if (!drivePaths) { Console.WriteLine("SKIP player base repair: the setup-tool check and restores need a Windows drive path (backups and the locked-file check after them skipped too)"); return; }
             using var cancel = new CancellationTokenSource();
             // Cancelling as soon as the first "Restoring" progress arrives must leave no partial
             // target file behind.

@@ -16,9 +16,12 @@ namespace SeltaLix
     static int Main(string[] args)
     {
       bool instanceProbe = args.Length == 2 && args[0] == "--instance-selftest-probe";
-      bool diagnostic = (args.Length == 1 && args[0] == "--selftest") || instanceProbe;
+      bool diagnostic = (args.Length == 1 && args[0] is "--selftest" or "--rejected-host-selftest") || instanceProbe;
       try
       {
+        // The one mode before it: --selftest starts this copy outside the single-file host to see
+        // HostSession.Open refuse it.
+        if (diagnostic && args[0] == "--rejected-host-selftest") { return AlraLix.EngineSelfTests.RunRejectedHost(); }
         // The engine host is opened and checked before any mode, so even the probe and the
         // self-tests fail if it is unavailable.
         using (var host = AlraLix.HostSession.Open(null)) { host.CheckAlive(); }
