@@ -1,8 +1,8 @@
 namespace LantaBex;
 
 /// <summary>
-/// The engine's patch verbs start from the pinned stock client build, which has no frame-rate cap
-/// that FpsExecutable can read; admission accepts it as it is until it is patched.
+/// The engine's patch verbs start from the pinned stock client build; admission takes that build
+/// as it is, without reading a frame-rate cap, until it has been patched.
 /// </summary>
 internal static class PinnedExecutablePatch
 {
