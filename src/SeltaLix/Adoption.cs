@@ -16,9 +16,12 @@ namespace SeltaLix
     static int Main(string[] args)
     {
       bool instanceProbe = args.Length == 2 && args[0] == "--instance-selftest-probe";
-      bool diagnostic = (args.Length == 1 && args[0] == "--selftest") || instanceProbe;
+      bool diagnostic = (args.Length == 1 && args[0] is "--selftest" or "--rejected-host-selftest") || instanceProbe;
       try
       {
+        // The one mode before it: --selftest starts this copy outside the single-file host to see
+        // HostSession.Open refuse it.
+        if (diagnostic && args[0] == "--rejected-host-selftest") { return AlraLix.EngineSelfTests.RunRejectedHost(); }
         // The engine host is opened and checked before any mode, so even the probe and the
         // self-tests fail if it is unavailable.
         using (var host = AlraLix.HostSession.Open(null)) { host.CheckAlive(); }
@@ -49,7 +52,6 @@ namespace SeltaLix
             MessageBox.Show("GarteNix Launcher is already open. Use the existing window.", "GarteNix", MessageBoxButtons.OK, MessageBoxIcon.Information);
             return 0;
           }
-          Application.SetHighDpiMode(HighDpiMode.PerMonitorV2);
           Application.EnableVisualStyles();
           Application.SetCompatibleTextRenderingDefault(false);
           Application.Run(new LauncherForm(true, true));
@@ -76,7 +78,9 @@ namespace SeltaLix
     internal static string NormalName()
     {
       using var identity = WindowsIdentity.GetCurrent();
-      string sid = identity.User?.Value;
+      string sid;
+      // Mono has no SIDs (User throws NotImplementedException); its user name is the per-user key.
+      try { sid = identity.User?.Value; } catch (NotImplementedException) { sid = identity.Name; }
       if (string.IsNullOrEmpty(sid)) { throw new InvalidOperationException("LAUNCHER_USER_IDENTITY_UNAVAILABLE"); }
       // A Global name keyed by the user SID gives one launcher per user across sessions, while
       // different users do not block each other.
