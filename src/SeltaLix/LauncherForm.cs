@@ -199,7 +199,7 @@ internal sealed partial class LauncherForm : Form
             if (folderError != error || modal != 1 || selected.Length != 0) throw new InvalidOperationException("UI_FOLDER_VALIDATION");
         }
         folder.Text = "";
-        Console.WriteLine("PASS folder view validation: empty, non-drive and missing folders stay in the folder view with their message");
+        Console.WriteLine("PASS folder view validation: each refused path keeps the folder view open with its message");
         SetCaptureSizeForTests();
         LauncherState savedState = state;
         bool savedBusy = busy;
