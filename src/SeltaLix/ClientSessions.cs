@@ -410,3 +410,11 @@ internal static class ClientSessionsTests
         Console.WriteLine("PASS session courtesy limit: " + assertions + " assertions, real benign OS processes, restart/across-root records, foreign exclusion, close/reopen slot, gate race and exact fourth message");
     }
 }
+
+/// <summary>
+/// Thrown when Maximum clients already run; PLAY reports it as a courtesy message, not a failure.
+/// </summary>
+internal sealed class ClientLimitException : InvalidOperationException
+{
+    internal ClientLimitException() : base(ClientSessions.LimitMessage) { }
+}
