@@ -108,7 +108,8 @@ internal sealed class ClientSetupForm : Form
 
     protected override void Dispose(bool disposing)
     {
-        if (disposing) { body.Dispose(); caption.Dispose(); }
+        // The fonts go after the controls that use them, which recalculate text while leaving.
         base.Dispose(disposing);
+        if (disposing) { body.Dispose(); caption.Dispose(); }
     }
 }
