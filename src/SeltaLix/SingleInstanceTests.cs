@@ -31,7 +31,7 @@ internal static class SingleInstanceTests
             release.Set();
             Need(holder.WaitForExit(15000) && holder.ExitCode == 0);
         }
-        Console.WriteLine("PASS single instance: probe names, one holder per name, release on Dispose, second copy refused");
+        Console.WriteLine("PASS single instance: probe names refuse non-GUID tokens; one holder per name, a second holder refused, released on Dispose");
     }
 
     private static Process Probe(string token) => Process.Start(new ProcessStartInfo(Environment.ProcessPath!, "--instance-selftest-probe " + token)
