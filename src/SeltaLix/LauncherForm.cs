@@ -358,10 +358,10 @@ internal sealed partial class LauncherForm : Form
         float requested = Math.Max(8, size);
         if (owned is not null && Math.Abs(owned.Size - requested) < .1f) return;
         Font replacement = new("Segoe UI", requested, FontStyle.Regular, GraphicsUnit.Pixel);
-        Font? previous = owned;
+        // The previous font is left to the collector: Mono's TextBox keeps measuring with it after
+        // the change, and a disposed font makes it throw.
         control.Font = replacement;
         owned = replacement;
-        previous?.Dispose();
     }
 
     /// <summary>
