@@ -152,7 +152,7 @@ namespace AlraLix {
 		/// </summary>
 		bool LiveConfig(){if(!Enrolled)return false;
 			try{return Core.Hash(Read(Path.Combine(root,Clean,"record.txt"),1024))!=Core.Hash(Record(root));}catch(Exception error) when(error is IOException||error is InvalidOperationException&&!(error is ObjectDisposedException)){return true;}}
-		static byte[] Record(string root){return Encoding.ASCII.GetBytes("EH_PUBLIC_CLEAN_V2\n"+Core.Hash(Encoding.ASCII.GetBytes(Regex.Replace(File.ReadAllText(Path.Combine(root,Main),Encoding.ASCII),@"(?m)^[ \t]*#[ \t]*(?=\.include ""user\.cfg"")","")))+"\n");}
+		static byte[] Record(string root){return Encoding.ASCII.GetBytes("EH_PUBLIC_CLEAN_V2\n"+Core.Hash(Encoding.ASCII.GetBytes(Regex.Replace(Encoding.ASCII.GetString(Read(Path.Combine(root,Main))),@"(?m)^[ \t]*#[ \t]*(?=\.include ""user\.cfg"")","")))+"\n");}
 		/// <summary>
 		/// The first change to the folder keeps the stock executable, when given, and records the
 		/// public config; an existing record, even a damaged one, is never rewritten.
@@ -161,7 +161,7 @@ namespace AlraLix {
 			if(stockImage!=null&&!File.Exists(Path.Combine(folder,Exe)))PutNew(Path.Combine(folder,Exe),stockImage);
 			if(!File.Exists(Path.Combine(folder,"record.txt")))PutNew(Path.Combine(folder,"record.txt"),Record(root));}
 		int Inspect(){string desired=Value("--manifest-sha");var state=State(false);string installed=state.ActiveRelease==null?Zero:state.ActiveRelease.ManifestSha;
-			if(desired==null)desired=installed;if(installed!=Zero)VerifyArchives(state.ActiveRelease);
+			if(desired==null){if(installed==Zero)throw new Blocked("generation_release");desired=installed;}if(installed!=Zero)VerifyArchives(state.ActiveRelease);
 			if(state.State=="not_applied"&&state.Transition!=null){Core.Require(state.Transition.ManifestSha==desired&&desired!=installed);return Emit(52,"ACTIVATION_PENDING",installed,desired);}
 			stage="game_executable";byte[] image=Read(Path.Combine(root,Exe),64<<20);
 			if(PinnedExecutablePatch.IsStockHash(Core.Hash(image)))return Emit(48,"PATCH_REQUIRED",installed,desired);Cap(image);
@@ -337,9 +337,10 @@ namespace AlraLix {
 		/// </summary>
 		internal static void TestUserIncludeToggleRegression(HostSession host){host.CheckAlive();string source=Environment.GetEnvironmentVariable("EH_STOCK_CONFIG_FIXTURE"),root=Scratch();
 			try{foreach(string name in Includes.Prepend(Main))if(File.Exists(Path.Combine(source,name)))File.Copy(Path.Combine(source,name),Path.Combine(root,name));
-				AdmitConfigs(root);string main=Path.Combine(root,Main),text=File.ReadAllText(main,Encoding.ASCII);byte[] record=Record(root);Need(text.Contains(".include \"user.cfg\""));
-				foreach(string shape in new[]{"# ","#",""}){File.WriteAllText(main,Regex.Replace(text,@"(?m)^[ \t]*#?[ \t]*\.include ""user\.cfg""",shape+".include \"user.cfg\""),Encoding.ASCII);AdmitConfigs(root);Need(Record(root).SequenceEqual(record));}
-				File.AppendAllText(main,".include \"other.cfg\"\r\n",Encoding.ASCII);Need(Refused(()=>AdmitConfigs(root))=="public_config_main");}
+				Action admit=()=>{foreach(string name in Includes.Prepend(Main))if(File.Exists(Path.Combine(root,name)))AdmitConfig(name,Read(Path.Combine(root,name)));};
+				admit();string main=Path.Combine(root,Main),text=File.ReadAllText(main,Encoding.ASCII);byte[] record=Record(root);Need(text.Contains(".include \"user.cfg\""));
+				foreach(string shape in new[]{"# ","#",""}){File.WriteAllText(main,Regex.Replace(text,@"(?m)^[ \t]*#?[ \t]*\.include ""user\.cfg""",shape+".include \"user.cfg\""),Encoding.ASCII);admit();Need(Record(root).SequenceEqual(record));}
+				File.AppendAllText(main,".include \"other.cfg\"\r\n",Encoding.ASCII);Need(Refused(admit)=="public_config_main");}
 			finally{Directory.Delete(root,true);}
 			Console.WriteLine("PASS engine user include toggle: stock fixture configs keep one record through active/commented shapes; extra include refused");}
 	}
