@@ -78,8 +78,8 @@ namespace AlraLix {
 					case "preview":{var state=State(false);var plan=Plan(state);return Emit(10,"PREVIEW",plan.Id,plan.CandidateSha,plan.ManifestSha);}
 					case "activate":return Activate();
 					case "restore":{Stopped();var state=State(false);stage="generation_journal";Store().Rollback(state);return Emit(30,"RESTORED",Core.Hash(Read(Path.Combine(root,Live))));}
-					case "verify-active":case "verify-running":{if(runningVerification)Stopped();var state=ValidateRunningPlayState(root);return Emit(20,"ACTIVE",state.ActiveRelease.ManifestSha,state.Transition.CandidateSha);}
-					case "verify-installed":return VerifyInstalled();
+					case "verify-active":{var state=ValidateRunningPlayState(root);return Emit(20,"ACTIVE",state.ActiveRelease.ManifestSha,state.Transition.CandidateSha);}
+					case "verify-running":case "verify-installed":return VerifyInstalled();
 					case "setup-begin":Stopped();return Emit(44,"SETUP_READY",SettingsBaseline());
 					case "settings-adopt":Stopped();return Emit(49,"SETTINGS_READY",SettingsBaseline());
 					case "patch-preview":case "patch-apply":case "patch-restore":return Patch(operation);
@@ -207,10 +207,10 @@ namespace AlraLix {
 			stage="generation_journal";Core.Require(Core.Hash(Read(Path.Combine(root,Live)))==state.Transition.CandidateSha);
 			stage="game_executable";int cap=Cap(Read(Path.Combine(root,Exe),64<<20));Core.Require(UsesLiveConfig||cap==60);return state;}
 		/// <summary>
-		/// Offline, the installed release answers ACTIVE only when its authority was recorded on
-		/// this folder; any other candidate is NOT_INSTALLED.
+		/// Offline or beside running clients, the installed release answers ACTIVE only when its
+		/// authority was recorded on this folder; any other candidate is NOT_INSTALLED.
 		/// </summary>
-		int VerifyInstalled(){Bundle();stage="offline_installed_generation";var state=State(false);Core.Require(state.State=="applied"&&state.ActiveRelease!=null);
+		int VerifyInstalled(){if(runningVerification)Stopped();Bundle();stage="offline_installed_generation";var state=State(false);Core.Require(state.State=="applied"&&state.ActiveRelease!=null);
 			if(state.ActiveRelease.ManifestSha!=release.ManifestSha)return Emit(53,"NOT_INSTALLED",state.ActiveRelease.ManifestSha,release.ManifestSha);
 			new AuthorityLedger(root,Binding(root),Policy,Preflight).Recorded(manifest,guard);
 			state=ValidateRunningPlayState(root);return Emit(20,"ACTIVE",state.ActiveRelease.ManifestSha,state.Transition.CandidateSha);}
@@ -257,6 +257,7 @@ namespace AlraLix {
 			stage="fps_stage_layout";if(Directory.Exists(folder)){LaunchSafety.EnsureNoLinks(folder);foreach(string entry in Directory.EnumerateFileSystemEntries(folder)){string name=Path.GetFileName(entry);if(!(name=="policy.txt"&&File.Exists(entry)||name=="changes"&&Directory.Exists(entry)))throw new Blocked("fps_stage_layout",name);}
 				if(Directory.Exists(changes))foreach(string entry in Directory.EnumerateFileSystemEntries(changes)){string name=Path.GetFileName(entry);if(!Regex.IsMatch(name,"\\A[0-9a-f]{64}\\z")||!Directory.Exists(entry)||Directory.EnumerateFileSystemEntries(entry).Any(x=>Path.GetFileName(x)!="change.txt"))throw new Blocked("fps_stage_layout","changes/"+name);}}
 			else MakeDirectory(folder);
+			if(!Directory.Exists(changes))MakeDirectory(changes);
 			stage="fps_policy";byte[] rule=Encoding.ASCII.GetBytes("EH_FPS_POLICY_V1\n60\n"+Binding(root)+"\n");if(File.Exists(policy))Core.Require(Core.Hash(Read(policy,1024))==Core.Hash(rule));else PutNew(policy,rule);
 			string path=FpsFile();byte[] before=File.Exists(path)?Read(path):new byte[0],after=FpsConfig.Set(before,60);
 			if(Core.Hash(after)!=Core.Hash(before)){byte[] change=Encoding.ASCII.GetBytes("EH_FPS_CHANGE_V1\n"+Path.GetFileName(path)+"\n"+(FpsConfig.Value(before)??"none")+"\n60\n");string entry=Path.Combine(changes,Core.Hash(change));
