@@ -135,7 +135,7 @@ namespace AlraLix {
 		StoredState State(bool create){stage="generation_anchor";string folder=Path.Combine(root,Anchor),text=Path.Combine(folder,"anchor.txt"),copy=Path.Combine(folder,Live);byte[] config;
 			if(Directory.Exists(folder)||File.Exists(folder)){config=Read(copy);Core.Require(Core.Hash(Read(text,1024))==Core.Hash(AnchorText(config)));}
 			else{config=Read(Path.Combine(root,Live));Core.Require(!Directory.Exists(Path.Combine(root,".elder-generations-v1")));if(create){MakeDirectory(folder);PutNew(copy,config);PutNew(text,AnchorText(config));}}
-			stage="generation_journal";StoredState state=Store().Inspect(Core.Hash(AnchorText(config)),config,(original,transition)=>{Core.Require(transition.Profile==profile);if(transition.Release.IsSet)Core.ValidateSetTransition(transition.PreviousRelease,transition.Release);});
+			stage="generation_journal";StoredState state=Store().Inspect(Core.Hash(AnchorText(config)),config,(original,transition)=>Core.Require(transition.Profile==profile&&(!transition.Release.IsSet||Core.Hash(Core.ReplaceOwnedSet(original,original,transition.PreviousRelease,transition.Release))==transition.CandidateSha)));
 			if(state.State=="rollback_pending")throw new Blocked("rollback_recovery_required");return state;}
 		static byte[] AnchorText(byte[] config){return Encoding.ASCII.GetBytes("EH_LANTABEX_ANCHOR_V1\n"+Core.Hash(config)+"\n");}
 		void VerifyArchives(Release active){stage="generation_tre";foreach(var file in Core.Archives(active)){string path=Path.Combine(root,file.Name);LaunchSafety.EnsureNoLinks(path);Core.Require(new FileInfo(path).Length==file.Size&&Hash(path,file.Size)==file.Sha);}}

@@ -8,7 +8,7 @@ namespace AlraLix {
    Console.WriteLine("PASS multi-TRE actual Store lifecycle tests: "+LantaBex.GenerationSetStoreTests.Run());
    LantaBex.AuthoritySetTests.Run();var stdout=Console.Out;Check(Throws<ArgumentNullException>(()=>new EngineOperation(null,new System.IO.StringWriter())));
  using(var host=HostSession.Open()){
-	EngineOperation.TestPublicDirectoryAdmission(host);EngineOperation.TestPublicConfigAdmission(host);
+	EngineOperation.TestPublicDirectoryAdmission(host);EngineOperation.TestPublicConfigAdmission(host);EngineRules(host);
 	if(!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("EH_STOCK_CONFIG_FIXTURE")))EngineOperation.TestUserIncludeToggleRegression(host);
 	Check(host.ImageSha.Length==64);host.CheckAlive();Check(!host.Cancellation.IsCancellationRequested);
 	var firstOut=new System.IO.StringWriter();var secondOut=new System.IO.StringWriter();
