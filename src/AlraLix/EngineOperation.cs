@@ -244,11 +244,10 @@ namespace AlraLix {
 		byte[] Receipt(string folder){Func<string,string> sha=name=>File.Exists(Path.Combine(folder,name))?Core.Hash(Read(Path.Combine(folder,name))):Zero;
 			return Encoding.ASCII.GetBytes("EH_MANAGED_SETTINGS_V2\n"+Binding(root)+"\n"+sha("options.before.cfg")+"\n"+sha("user.before.cfg")+"\n"+Patched+"\n");}
 		/// <summary>
-		/// The frame cap lives in user.cfg when the main config actively includes it and it sets one;
-		/// otherwise in options.cfg.
+		/// The game reads user.cfg after options.cfg, so the frame cap is held in user.cfg while the
+		/// main config actively includes it, and in options.cfg otherwise.
 		/// </summary>
-		string FpsFile(){string path=Path.Combine(root,"user.cfg");
-			return Regex.IsMatch(File.ReadAllText(Path.Combine(root,Main),Encoding.ASCII),@"(?m)^[ \t]*\.include[ \t]+""user\.cfg""[ \t]*\r?$")&&File.Exists(path)&&FpsConfig.Value(Read(path))!=null?path:Path.Combine(root,"options.cfg");}
+		string FpsFile(){return Path.Combine(root,Regex.IsMatch(Encoding.ASCII.GetString(Read(Path.Combine(root,Main))),@"(?m)^[ \t]*\.include[ \t]+""user\.cfg""[ \t]*\r?$")?"user.cfg":"options.cfg");}
 		/// <summary>
 		/// Holds the 60 FPS policy in the settings file the game reads and in the executable. Each
 		/// distinct change is recorded once under changes/, so repeating it adds nothing.

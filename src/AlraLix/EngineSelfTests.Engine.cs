@@ -17,10 +17,9 @@ namespace AlraLix {
 			string receipt=call("SettingsBaseline"),path=at(".elder-managed-settings-v2/receipt.txt");byte[] kept=File.ReadAllBytes(path);
 			// Later settings changes keep the first backup and its receipt byte for byte.
 			File.WriteAllText(at("options.cfg"),"[SharedFoundation]\r\nframeRateLimit=60\r\n");
-			Check(receipt.Length==64&&call("SettingsBaseline")==receipt&&File.ReadAllBytes(path).SequenceEqual(kept)&&call("FpsFile")==at("options.cfg"));
-			// An active user include takes the cap only when user.cfg sets one.
-			File.WriteAllText(at("user.cfg"),"[SharedFoundation]\r\nframeRateLimit=144\r\n");Check(call("FpsFile")==at("user.cfg"));
-			File.WriteAllText(at("swgemu.cfg"),".include \"options.cfg\"\r\n# .include \"user.cfg\"\r\n");Check(call("FpsFile")==at("options.cfg"));
+			Check(receipt.Length==64&&call("SettingsBaseline")==receipt&&File.ReadAllBytes(path).SequenceEqual(kept));
+			// The frame cap follows the active user include, which the game reads last.
+			Check(call("FpsFile")==at("user.cfg"));File.WriteAllText(at("swgemu.cfg"),".include \"options.cfg\"\r\n# .include \"user.cfg\"\r\n");Check(call("FpsFile")==at("options.cfg"));
 			// A changed backup, or an unknown entry beside it, is refused by its stage.
 			File.AppendAllText(at(".elder-managed-settings-v2/options.before.cfg"),"#");Check(call("SettingsBaseline")=="settings_baseline_options");
 			File.WriteAllText(at(".elder-managed-settings-v2/extra.txt"),"");Check(call("SettingsBaseline")=="settings_baseline_layout");}}
