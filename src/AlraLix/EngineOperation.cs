@@ -67,7 +67,7 @@ namespace AlraLix {
 			try{root=LaunchSafety.AdmitRoot(args["--root"]);}
 			catch(Exception error) when(error is InvalidOperationException||error is IOException||error is ArgumentException||error is UnauthorizedAccessException||error is NotSupportedException||error is System.ComponentModel.Win32Exception){return Block("folder",legacy);}
 			try{
-				if(runningVerification){if(runningProcessLease==null){var running=ClientSessions.Acquire(root);runningProcessLease=running;runningProcessCheck=running.ValidateForReadOnly;}}
+				stage="processes";if(runningVerification){if(runningProcessLease==null){var running=ClientSessions.Acquire(root);runningProcessLease=running;runningProcessCheck=running.ValidateForReadOnly;}}
 				else runningProcessCheck=LaunchSafety.EnsureStopped;
 				stage="folder";AdmitFolder(root);
 				stage="stock";VerifyStock();
