@@ -212,7 +212,7 @@ namespace AlraLix {
 		/// </summary>
 		int VerifyInstalled(){if(runningVerification)Stopped();Bundle();stage="offline_installed_generation";var state=State(false);Core.Require(state.State=="applied"&&state.ActiveRelease!=null);
 			if(state.ActiveRelease.ManifestSha!=release.ManifestSha)return Emit(53,"NOT_INSTALLED",state.ActiveRelease.ManifestSha,release.ManifestSha);
-			new AuthorityLedger(root,Binding(root),Policy,Preflight).Recorded(manifest,guard);
+			new AuthorityLedger(root,Binding(root),Policy,Preflight).Recorded(manifest,guard);stage="public_clean_lineage";Core.Require(Enrolled);
 			state=ValidateRunningPlayState(root);return Emit(20,"ACTIVE",state.ActiveRelease.ManifestSha,state.Transition.CandidateSha);}
 		/// <summary>
 		/// The stock executable takes a 60 FPS cap, which must give the Patched identity; the stock
@@ -237,10 +237,10 @@ namespace AlraLix {
 				PutNew(receipt,Receipt(folder));}
 			stage="settings_baseline_receipt";byte[] bytes=Read(receipt,4096);string[] lines=Encoding.ASCII.GetString(bytes).Split('\n'),expected=Encoding.ASCII.GetString(Receipt(folder)).Split('\n');
 			if(lines.Length!=6||lines[0]!=expected[0]||lines[5].Length!=0)throw new Blocked("settings_baseline_receipt");
-			if(lines[1]!=expected[1])throw new Blocked("settings_baseline_binding");
+			if(lines[1]!=expected[1]||lines[4]!=expected[4])throw new Blocked("settings_baseline_binding");
 			if(lines[2]!=expected[2])throw new Blocked("settings_baseline_options");
 			if(lines[3]!=expected[3])throw new Blocked("settings_baseline_user");
-			if(lines[4]!=expected[4])throw new Blocked("settings_baseline_receipt");return Core.Hash(bytes);}
+			return Core.Hash(bytes);}
 		byte[] Receipt(string folder){Func<string,string> sha=name=>File.Exists(Path.Combine(folder,name))?Core.Hash(Read(Path.Combine(folder,name))):Zero;
 			return Encoding.ASCII.GetBytes("EH_MANAGED_SETTINGS_V2\n"+Binding(root)+"\n"+sha("options.before.cfg")+"\n"+sha("user.before.cfg")+"\n"+Patched+"\n");}
 		/// <summary>
