@@ -210,7 +210,7 @@ namespace AlraLix {
 		/// Offline or beside running clients, the installed release answers ACTIVE only when its
 		/// authority was recorded on this folder; any other candidate is NOT_INSTALLED.
 		/// </summary>
-		int VerifyInstalled(){if(runningVerification)Stopped();Bundle();stage="offline_installed_generation";var state=State(false);Core.Require(state.State=="applied"&&state.ActiveRelease!=null);
+		int VerifyInstalled(){if(runningVerification)Stopped();Bundle();var state=State(false);stage="offline_installed_generation";Core.Require(state.State=="applied"&&state.ActiveRelease!=null);
 			if(state.ActiveRelease.ManifestSha!=release.ManifestSha)return Emit(53,"NOT_INSTALLED",state.ActiveRelease.ManifestSha,release.ManifestSha);
 			new AuthorityLedger(root,Binding(root),Policy,Preflight).Recorded(manifest,guard);stage="public_clean_lineage";Core.Require(Enrolled);
 			state=ValidateRunningPlayState(root);return Emit(20,"ACTIVE",state.ActiveRelease.ManifestSha,state.Transition.CandidateSha);}
