@@ -27,5 +27,20 @@ namespace AlraLix {
 			File.WriteAllText(at(".elder-managed-settings-v2/extra.txt"),"");Check(call("SettingsBaseline")=="settings_baseline_layout");}}
 		finally{Directory.Delete(root,true);}
 		Console.WriteLine("PASS engine settings backup kept through later changes; frame cap follows the active include; changed or unknown backup entries refused");}
+	/// <summary>
+	/// The client catalog is read only under a whole DER P-256 key and a valid SHA-256 signature.
+	/// </summary>
+	static void CatalogSignature(){var random=new Org.BouncyCastle.Security.SecureRandom();
+		Func<int,Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair> pair=bits=>{var generator=new Org.BouncyCastle.Crypto.Generators.ECKeyPairGenerator();generator.Init(new Org.BouncyCastle.Crypto.KeyGenerationParameters(random,bits));return generator.GenerateKeyPair();};
+		var key=pair(256);byte[] payload=System.Text.Encoding.ASCII.GetBytes("{\"schema\":\"gartenix-client-executable-v1\",\"channel\":\"alpha\",\"revisions\":[{\"revision\":1,\"size\":4096,\"sha256\":\""+new string('a',64)+"\",\"fps_offset\":3}]}");
+		Func<Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair,byte[]> sign=signer=>{var s=Org.BouncyCastle.Security.SignerUtilities.GetSigner("SHA-256withECDSA");s.Init(true,signer.Private);s.BlockUpdate(payload,0,payload.Length);return s.GenerateSignature();};
+		Func<byte[],byte[]> envelope=signature=>System.Text.Encoding.ASCII.GetBytes("{\"payload\":\""+Convert.ToBase64String(payload)+"\",\"signature\":\""+Convert.ToBase64String(signature)+"\"}");
+		Func<Org.BouncyCastle.Crypto.AsymmetricCipherKeyPair,byte[]> spki=owner=>Org.BouncyCastle.X509.SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(owner.Public).GetDerEncoded();
+		byte[] good=sign(key),bad=(byte[])good.Clone();bad[bad.Length-1]^=1;var small=pair(239);
+		Check(LantaBex.ClientExecutableCatalog.Parse(envelope(good),Convert.ToBase64String(spki(key))).Latest.Number==1);
+		Check(Throws<Exception>(()=>LantaBex.ClientExecutableCatalog.Parse(envelope(bad),Convert.ToBase64String(spki(key)))));
+		Check(Throws<Exception>(()=>LantaBex.ClientExecutableCatalog.Parse(envelope(good),Convert.ToBase64String(spki(key).Concat(new byte[]{0}).ToArray()))));
+		Check(Throws<Exception>(()=>LantaBex.ClientExecutableCatalog.Parse(envelope(sign(small)),Convert.ToBase64String(spki(small)))));
+		Console.WriteLine("PASS client catalog signature: whole DER P-256 key and SHA-256 signature required");}
 	}
 }

@@ -8,7 +8,7 @@ namespace AlraLix {
    Console.WriteLine("PASS multi-TRE actual Store lifecycle tests: "+LantaBex.GenerationSetStoreTests.Run());
    LantaBex.AuthoritySetTests.Run();var stdout=Console.Out;Check(Throws<ArgumentNullException>(()=>new EngineOperation(null,new System.IO.StringWriter())));
  using(var host=HostSession.Open()){
-	EngineOperation.TestPublicDirectoryAdmission(host);EngineOperation.TestPublicConfigAdmission(host);EngineRules(host);
+	EngineOperation.TestPublicDirectoryAdmission(host);EngineOperation.TestPublicConfigAdmission(host);EngineRules(host);CatalogSignature();
 	if(!string.IsNullOrEmpty(Environment.GetEnvironmentVariable("EH_STOCK_CONFIG_FIXTURE")))EngineOperation.TestUserIncludeToggleRegression(host);
 	StockRepairTests.Run(host);var split=System.IO.Path.Combine(AppContext.BaseDirectory,"GarteNix.exe");var native=System.IO.Path.DirectorySeparatorChar=='\\';using(var child=System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo(native?split:"mono",(native?"":"\""+split+"\" ")+"--rejected-host-selftest"){UseShellExecute=false})){child.WaitForExit();Check(child.ExitCode==0);}
 	Check(host.ImageSha.Length==64);host.CheckAlive();Check(!host.Cancellation.IsCancellationRequested);
