@@ -77,8 +77,8 @@ namespace AlraLix {
 					case "prepare":return Prepare();
 					case "preview":{var state=State(false);var plan=Plan(state);return Emit(10,"PREVIEW",plan.Id,plan.CandidateSha,plan.ManifestSha);}
 					case "activate":return Activate();
-					case "restore":{Stopped();var state=State(false);stage="generation_journal";Store().Rollback(state);return Emit(30,"RESTORED",Core.Hash(Read(Path.Combine(root,Live))));}
-					case "verify-active":{var state=ValidateRunningPlayState(root);return Emit(20,"ACTIVE",state.ActiveRelease.ManifestSha,state.Transition.CandidateSha);}
+					case "restore":{Stopped();var state=State(false,true);stage="generation_journal";Store().Rollback(state);return Emit(30,"RESTORED",Core.Hash(Read(Path.Combine(root,Live))));}
+					case "verify-active":{var state=ValidateRunningPlayState(root);return Emit(20,"ACTIVE",state.ActiveRelease.ManifestSha,Config(state));}
 					case "verify-running":case "verify-installed":return VerifyInstalled();
 					case "setup-begin":Stopped();return Emit(44,"SETUP_READY",SettingsBaseline());
 					case "settings-adopt":Stopped();return Emit(49,"SETTINGS_READY",SettingsBaseline());
@@ -132,20 +132,21 @@ namespace AlraLix {
 		/// The anchor holds the live config as it was before the first generation; until activation
 		/// writes it, the current config stands in for it.
 		/// </summary>
-		StoredState State(bool create){stage="generation_anchor";string folder=Path.Combine(root,Anchor),text=Path.Combine(folder,"anchor.txt"),copy=Path.Combine(folder,Live);byte[] config;
+		StoredState State(bool create,bool recovery=false){stage="generation_anchor";string folder=Path.Combine(root,Anchor),text=Path.Combine(folder,"anchor.txt"),copy=Path.Combine(folder,Live);byte[] config;
 			if(Directory.Exists(folder)||File.Exists(folder)){config=Read(copy);Core.Require(Core.Hash(Read(text,1024))==Core.Hash(AnchorText(config)));}
 			else{config=Read(Path.Combine(root,Live));Core.Require(!Directory.Exists(Path.Combine(root,".elder-generations-v1")));if(create){MakeDirectory(folder);PutNew(copy,config);PutNew(text,AnchorText(config));}}
 			stage="generation_journal";StoredState state=Store().Inspect(Core.Hash(AnchorText(config)),config,(original,transition)=>Core.Require(transition.Profile==profile&&(!transition.Release.IsSet||Core.Hash(Core.ReplaceOwnedSet(original,original,transition.PreviousRelease,transition.Release))==transition.CandidateSha)));
-			if(state.State=="rollback_pending")throw new Blocked("rollback_recovery_required");return state;}
+			if(state.State=="rollback_pending"&&!recovery)throw new Blocked("rollback_recovery_required");return state;}
 		static byte[] AnchorText(byte[] config){return Encoding.ASCII.GetBytes("EH_LANTABEX_ANCHOR_V1\n"+Core.Hash(config)+"\n");}
 		void VerifyArchives(Release active){stage="generation_tre";foreach(var file in Core.Archives(active)){string path=Path.Combine(root,file.Name);LaunchSafety.EnsureNoLinks(path);Core.Require(new FileInfo(path).Length==file.Size&&Hash(path,file.Size)==file.Sha);}}
 		/// <summary>
 		/// The stock executable is checked as a stock file only until the folder is enrolled or the
-		/// executable already carries a manageable frame cap.
+		/// executable already carries a manageable frame cap; the config seeds only until enrollment,
+		/// after which a missing config blocks at its admission.
 		/// </summary>
 		void VerifyStock(){bool managed=false;
 			try{byte[] image=Read(Path.Combine(root,Exe),64<<20);managed=!PinnedExecutablePatch.IsStockHash(Core.Hash(image))&&Cap(image)>0;}catch(Exception error) when(error is IOException||error is InvalidOperationException&&!(error is ObjectDisposedException)){}
-			StockAssets.Verify(root,StockAssets.Game.Concat(StockAssets.DefaultConfigs).Concat(Enrolled||managed?new StockAsset[0]:new[]{StockAssets.StockGame}),Hash);}
+			StockAssets.Verify(root,StockAssets.Game.Concat(Enrolled?new StockAsset[0]:StockAssets.DefaultConfigs).Concat(Enrolled||managed?new StockAsset[0]:new[]{StockAssets.StockGame}),Hash);}
 		/// <summary>
 		/// True when the player edited swgemu.cfg after enrollment beyond the user include's comment
 		/// state, or the record can no longer be read; such a folder keeps its own settings.
@@ -202,18 +203,22 @@ namespace AlraLix {
 		/// have to hold; nothing is written.
 		/// </summary>
 		StoredState ValidateRunningPlayState(string root){Core.Require(profile==PatchedSixProfile&&File.Exists(Path.Combine(root,Anchor,"anchor.txt")));
-			var state=State(false);Core.Require(state.State=="applied"&&state.ActiveRelease!=null&&state.Transition!=null);
+			var state=State(false);Core.Require((state.State=="applied"||state.State=="rolled_back")&&state.ActiveRelease!=null&&state.Transition!=null);
 			string desired=Value("--manifest-sha");Core.Require(desired==null||desired==state.ActiveRelease.ManifestSha);VerifyArchives(state.ActiveRelease);
-			stage="generation_journal";Core.Require(Core.Hash(Read(Path.Combine(root,Live)))==state.Transition.CandidateSha);
+			stage="generation_journal";Core.Require(Core.Hash(Read(Path.Combine(root,Live)))==Config(state));
 			stage="game_executable";int cap=Cap(Read(Path.Combine(root,Exe),64<<20));Core.Require(UsesLiveConfig||cap==60);return state;}
 		/// <summary>
 		/// Offline or beside running clients, the installed release answers ACTIVE only when its
 		/// authority was recorded on this folder; any other candidate is NOT_INSTALLED.
 		/// </summary>
-		int VerifyInstalled(){if(runningVerification)Stopped();Bundle();var state=State(false);stage="offline_installed_generation";Core.Require(state.State=="applied"&&state.ActiveRelease!=null);
+		int VerifyInstalled(){if(runningVerification)Stopped();Bundle();var state=State(false);stage="offline_installed_generation";Core.Require((state.State=="applied"||state.State=="rolled_back")&&state.ActiveRelease!=null);
 			if(state.ActiveRelease.ManifestSha!=release.ManifestSha)return Emit(53,"NOT_INSTALLED",state.ActiveRelease.ManifestSha,release.ManifestSha);
 			new AuthorityLedger(root,Binding(root),Policy,Preflight).Recorded(manifest,guard);stage="public_clean_lineage";Core.Require(Enrolled);
-			state=ValidateRunningPlayState(root);return Emit(20,"ACTIVE",state.ActiveRelease.ManifestSha,state.Transition.CandidateSha);}
+			state=ValidateRunningPlayState(root);return Emit(20,"ACTIVE",state.ActiveRelease.ManifestSha,Config(state));}
+		/// <summary>
+		/// The live config an installed generation leaves: its candidate, or after a restore its original.
+		/// </summary>
+		static string Config(StoredState state){return state.State=="applied"?state.Transition.CandidateSha:state.Transition.OriginalSha;}
 		/// <summary>
 		/// The stock executable takes a 60 FPS cap, which must give the Patched identity; the stock
 		/// image is kept in the public-clean folder so patch-restore can put it back.
