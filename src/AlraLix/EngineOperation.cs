@@ -71,7 +71,7 @@ namespace AlraLix {
 				else runningProcessCheck=LaunchSafety.EnsureStopped;
 				stage="folder";AdmitFolder(root);
 				stage="stock";VerifyStock();
-				AdmitConfigs(root);UsesLiveConfig=LiveConfig();
+				AdmitConfigs(root);UsesLiveConfig=LiveConfig();stage="operation";
 				switch(operation){
 					case "inspect":return Inspect();
 					case "prepare":return Prepare();
@@ -202,7 +202,7 @@ namespace AlraLix {
 		/// The applied generation, its archives, the live config bytes and the executable's cap all
 		/// have to hold; nothing is written.
 		/// </summary>
-		StoredState ValidateRunningPlayState(string root){Core.Require(profile==PatchedSixProfile&&File.Exists(Path.Combine(root,Anchor,"anchor.txt")));
+		StoredState ValidateRunningPlayState(string root){stage="generation_anchor";Core.Require(profile==PatchedSixProfile&&File.Exists(Path.Combine(root,Anchor,"anchor.txt")));
 			var state=State(false);Core.Require((state.State=="applied"||state.State=="rolled_back")&&state.ActiveRelease!=null&&state.Transition!=null);
 			string desired=Value("--manifest-sha");Core.Require(desired==null||desired==state.ActiveRelease.ManifestSha);VerifyArchives(state.ActiveRelease);
 			stage="generation_journal";Core.Require(Core.Hash(Read(Path.Combine(root,Live)))==Config(state));
