@@ -108,7 +108,8 @@ namespace AlraLix {
 		/// old or new, never partial.
 		/// </summary>
 		void Replace(string path,byte[] bytes){if(!File.Exists(path)){PutNew(path,bytes);return;}
-			string temporary=Path.Combine(Path.GetDirectoryName(path),".elder-"+Guid.NewGuid().ToString("N")+".tmp");PutNew(temporary,bytes);host.CheckAlive();File.Replace(temporary,path,null);Core.Require(Core.Hash(Read(path,bytes.Length))==Core.Hash(bytes));}
+			string temporary=Path.Combine(Path.GetDirectoryName(path),".elder-"+Guid.NewGuid().ToString("N")+".tmp");
+			try{PutNew(temporary,bytes);host.CheckAlive();File.Replace(temporary,path,null);}catch{File.Delete(temporary);throw;}Core.Require(Core.Hash(Read(path,bytes.Length))==Core.Hash(bytes));}
 		/// <summary>
 		/// Calls the installed process check once: no client may run while files change, and while
 		/// clients run the read-only snapshot must still hold. Without a check nothing is assumed.
@@ -142,11 +143,12 @@ namespace AlraLix {
 		/// <summary>
 		/// The stock executable is checked as a stock file only until the folder is enrolled or the
 		/// executable already carries a manageable frame cap; the config seeds only until enrollment,
-		/// after which a missing config blocks at its admission.
+		/// after which a missing config blocks at its admission. The executable is hashed from the
+		/// bytes read here, not leased through the host, because the same operation replaces it.
 		/// </summary>
-		void VerifyStock(){bool managed=false;
-			try{byte[] image=Read(Path.Combine(root,Exe),64<<20);managed=!PinnedExecutablePatch.IsStockHash(Core.Hash(image))&&Cap(image)>0;}catch(Exception error) when(error is IOException||error is InvalidOperationException&&!(error is ObjectDisposedException)){}
-			StockAssets.Verify(root,StockAssets.Game.Concat(Enrolled?new StockAsset[0]:StockAssets.DefaultConfigs).Concat(Enrolled||managed?new StockAsset[0]:new[]{StockAssets.StockGame}),Hash);}
+		void VerifyStock(){bool managed=false;byte[] image=null;string exe=Path.Combine(root,Exe);
+			try{image=Read(exe,64<<20);managed=!PinnedExecutablePatch.IsStockHash(Core.Hash(image))&&Cap(image)>0;}catch(Exception error) when(error is IOException||error is InvalidOperationException&&!(error is ObjectDisposedException)){}
+			StockAssets.Verify(root,StockAssets.Game.Concat(Enrolled?new StockAsset[0]:StockAssets.DefaultConfigs).Concat(Enrolled||managed?new StockAsset[0]:new[]{StockAssets.StockGame}),(path,size)=>path==exe?Core.Hash(image??Read(path,size)):Hash(path,size));}
 		/// <summary>
 		/// True when the player edited swgemu.cfg after enrollment beyond the user include's comment
 		/// state, or the record can no longer be read; such a folder keeps its own settings.

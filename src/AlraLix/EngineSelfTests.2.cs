@@ -28,6 +28,18 @@ namespace AlraLix {
 		finally{Directory.Delete(root,true);}
 		Console.WriteLine("PASS engine settings backup kept through later changes; frame cap follows the active include; changed or unknown backup entries refused");}
 	/// <summary>
+	/// The stock check judges SWGEmu.exe from its own bytes and leaves no lease on it, since the same
+	/// operation patches it; a replace that fails takes its temporary file with it.
+	/// </summary>
+	static void ExecutableUnleased(){string root=Directory.CreateDirectory(Path.Combine(Path.GetTempPath(),"elder-engine-exe-"+Guid.NewGuid().ToString("N"))).FullName,exe=Path.Combine(root,"SWGEmu.exe");const BindingFlags flags=BindingFlags.NonPublic|BindingFlags.Instance;
+		try{using(var host=HostSession.Open())using(var op=new EngineOperation(host,new StringWriter())){typeof(EngineOperation).GetField("root",flags).SetValue(op,root);
+			Func<string,object[],Exception> call=(name,values)=>{try{typeof(EngineOperation).GetMethod(name,flags).Invoke(op,values);return null;}catch(TargetInvocationException error){return error.InnerException;}};
+			File.WriteAllBytes(exe,new byte[StockAssets.StockGame.Size]);Check(call("VerifyStock",null) is StockProblem problem&&problem.Issues.Any(x=>x.Asset==StockAssets.StockGame&&x.CanRepair));
+			using(new FileStream(exe,FileMode.Open,FileAccess.ReadWrite,FileShare.None)){}
+			host.Cancel();Check(call("Replace",new object[]{exe,new byte[]{1}}) is OperationCanceledException&&Directory.GetFileSystemEntries(root).Length==1&&new FileInfo(exe).Length==StockAssets.StockGame.Size);}}
+		finally{Directory.Delete(root,true);}
+		Console.WriteLine("PASS engine stock check leaves SWGEmu.exe unleased for its patch; a failed replace removes its temporary file");}
+	/// <summary>
 	/// The client catalog is read only under a whole DER P-256 key and a valid SHA-256 signature.
 	/// </summary>
 	static void CatalogSignature(){var random=new Org.BouncyCastle.Security.SecureRandom();

@@ -48,7 +48,7 @@ namespace AlraLix {
  foreach(var field in typeof(EngineOperation).GetFields(System.Reflection.BindingFlags.Static|System.Reflection.BindingFlags.Public|System.Reflection.BindingFlags.NonPublic))Check(field.IsLiteral||field.IsInitOnly);
  // GetConstructors lists only public constructors, so this requires HostSession to be created
  // through Open.
- Check(typeof(HostSession).GetConstructors().Length==0);TransportTests();
+ Check(typeof(HostSession).GetConstructors().Length==0);TransportTests();ExecutableUnleased();
  RecoveryStoreTests.Run();VerifiedPromotionTests.Run();
  Console.WriteLine("PASS single-file host identity; capability; refusal; no Console mutation; serialization; cancellation/disposal; bounded synthetic HTTP responses; invalid origins/keys; NO real network or client");return 0;}
  /// <summary>
