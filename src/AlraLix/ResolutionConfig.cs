@@ -86,17 +86,22 @@ internal static class ResolutionConfig
         byte[] original = new byte[(int)stream.Length]; stream.ReadExactly(original);
         return Read(original);
     }
+    // Latin-1 maps each byte to one character and back, so bytes outside ASCII are kept as they
+    // were; a UTF-8 byte order mark is kept out of the text, so the first header is still seen.
+    private static readonly Encoding Bytes = Encoding.GetEncoding(28591);
+    private static int Mark(byte[] bytes) => bytes.AsSpan().StartsWith(new byte[] { 0xEF, 0xBB, 0xBF }) ? 3 : 0;
     internal static System.Drawing.Size? Read(byte[] bytes)
     {
-        Transform(Encoding.ASCII.GetString(bytes), null, out System.Drawing.Size? configured); return configured;
+        Transform(Bytes.GetString(bytes, Mark(bytes), bytes.Length - Mark(bytes)), null, out System.Drawing.Size? configured); return configured;
     }
     internal static byte[] Set(byte[] bytes, System.Drawing.Size value)
     {
         if (!Supported(value)) throw new ArgumentOutOfRangeException(nameof(value));
-        string text = Transform(Encoding.ASCII.GetString(bytes), value, out _);
+        int mark = Mark(bytes);
+        string text = Transform(Bytes.GetString(bytes, mark, bytes.Length - mark), value, out _);
         // Added lines can push a file that was within the limit over it, so the output is checked
         // again.
-        if (text.Length > 65_536) throw new InvalidDataException("The settings file exceeds the supported size.");
-        return Encoding.ASCII.GetBytes(text);
+        if (text.Length + mark > 65_536) throw new InvalidDataException("The settings file exceeds the supported size.");
+        return bytes.Take(mark).Concat(Bytes.GetBytes(text)).ToArray();
     }
 }

@@ -361,6 +361,9 @@ internal static class ResolutionTests
         // line ending.
         Check(Encoding.ASCII.GetString(added) == text + "\n[ClientGraphics]\nscreenWidth=2016\nscreenHeight=1134\n");
         Check(ResolutionConfig.Read(ResolutionConfig.Set([], huge)) == huge);
+        // A UTF-8 byte order mark and bytes outside ASCII are kept, and the first header is still seen.
+        Check(ResolutionConfig.Set(Encoding.UTF8.GetBytes("\uFEFF[ClientGraphics]\n# Auflösung\nscreenWidth=800\n"), saved).AsSpan()
+            .SequenceEqual(Encoding.UTF8.GetBytes("\uFEFF[ClientGraphics]\n# Auflösung\nscreenWidth=1366\nscreenHeight=768\n")));
         Console.WriteLine("PASS Windows resolution picker: native controls select laptop, HD, QHD, ultrawide, 4K, desktop and custom sizes; invalid input stays in the dialog");
     }
 }
