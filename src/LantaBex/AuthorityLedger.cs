@@ -103,9 +103,14 @@ namespace LantaBex
             Safe(dir); preflight();
             string entry = Path.Combine(dir, local.Sequence.ToString(CultureInfo.InvariantCulture) + "-" + local.ManifestSha); Core.Require(!Directory.Exists(entry) && !File.Exists(entry));
             Directory.CreateDirectory(entry); Safe(entry);
-            Put(Path.Combine(entry, "pointer.json"), pointer); Put(Path.Combine(entry, "manifest.json"), manifest); Put(Path.Combine(entry, "publication-guard.json"), guard);
-            preflight();
-            Put(Path.Combine(entry, "committed.txt"), Receipt(pointer, manifest, guard));
+            // An entry left without all four files would fail every later Inspect, so a failed commit removes it.
+            try
+            {
+                Put(Path.Combine(entry, "pointer.json"), pointer); Put(Path.Combine(entry, "manifest.json"), manifest); Put(Path.Combine(entry, "publication-guard.json"), guard);
+                preflight();
+                Put(Path.Combine(entry, "committed.txt"), Receipt(pointer, manifest, guard));
+            }
+            catch { Directory.Delete(entry, true); throw; }
             Recorded(manifest, guard);
         }
     }
@@ -141,6 +146,8 @@ namespace LantaBex
                 st.reads = 0; ChannelApproval approval = ChannelAuthority.Confirm(st.m, st.guard, LegacyPolicy, st.Fetch);
                 Core.Require(st.reads == 4 && approval.ArchiveSha == Core.ArchiveSetSha(st.release));
                 AuthorityLedger ledger = new AuthorityLedger(root, A, LegacyPolicy, () => { });
+                // A commit stopped by its last preflight, after three of the four files, must leave no entry behind.
+                int calls = 0; try { new AuthorityLedger(root, A, LegacyPolicy, () => { if (++calls == 4) throw new TimeoutException(); }).CommitConfirmed(st.pointer, st.m, st.guard, approval); } catch (TimeoutException) { }
                 ledger.CommitConfirmed(st.pointer, st.m, st.guard, approval);
                 Core.Require(ledger.Inspect().Count == 1 && ledger.Recorded(st.m, st.guard).ManifestSha == st.release.ManifestSha);
                 Core.Require(Core.ApprovalPolicy(st.release, LegacyPolicy) == "1f0b60cd3f567091cfb746825481d4187bd499fc418457604ee4b8300cd28f2f");
