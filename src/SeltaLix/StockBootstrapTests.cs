@@ -368,34 +368,42 @@ internal static class UserIncludeOnlineTests
                 : base_.Replace("# .include \"user.cfg\"", "#.include \"user.cfg\"", StringComparison.Ordinal),
             base_
         };
-        foreach (var text in shapes)
+        try
         {
-            File.WriteAllText(main, text, System.Text.Encoding.ASCII);
-            // Two passes show that a second inspection of the same folder also reaches Play
-            // without rewriting anything.
-            for (var pass = 0; pass < 2; pass++)
+            foreach (var text in shapes)
             {
-                using var session = new Controller.ReadySession();
-                var state = new Controller(null, token, session).InspectPlayerFolder(root);
-                if (state.Kind != LauncherKind.Play || session.Context == null)
-                    throw new InvalidOperationException("INCLUDE_ONLINE_DID_NOT_REACH_PLAY: " + state.Message);
-                var after = hadResolution ==
-                    AlraLix.ResolutionConfig.ReadFolder(root);
-                if (File.ReadAllText(main, System.Text.Encoding.ASCII) != text || !after)
-                    throw new InvalidOperationException("INCLUDE_ONLINE_CHANGED_PLAYER_PREFERENCE");
-                // user.cfg is read for the FPS cap only when the include line is active;
-                // otherwise, or when user.cfg has no value, options.cfg is read.
-                var source = System.Text.RegularExpressions.Regex.IsMatch(
-                    text,
-                    @"(?m)^\.include ""user\.cfg""\r?$")
-                    ? LantaBex.FpsConfig.Value(File.ReadAllBytes(user))
-                    : null;
-                source ??= LantaBex.FpsConfig.Value(File.ReadAllBytes(options));
-                if (source != "60") throw new InvalidOperationException("INCLUDE_ONLINE_DROPPED_FPS_CAP");
-                for (var i = 0; i < receipts.Length; i++)
-                    if (!File.ReadAllBytes(receipts[i]).SequenceEqual(archive[i]))
-                        throw new InvalidOperationException("INCLUDE_ONLINE_CHANGED_RECOVERY_RECEIPT");
+                File.WriteAllText(main, text, System.Text.Encoding.ASCII);
+                // Two passes show that a second inspection of the same folder also reaches Play
+                // without rewriting anything.
+                for (var pass = 0; pass < 2; pass++)
+                {
+                    using var session = new Controller.ReadySession();
+                    var state = new Controller(null, token, session).InspectPlayerFolder(root);
+                    if (state.Kind != LauncherKind.Play || session.Context == null)
+                        throw new InvalidOperationException("INCLUDE_ONLINE_DID_NOT_REACH_PLAY: " + state.Message);
+                    var after = hadResolution ==
+                        AlraLix.ResolutionConfig.ReadFolder(root);
+                    if (File.ReadAllText(main, System.Text.Encoding.ASCII) != text || !after)
+                        throw new InvalidOperationException("INCLUDE_ONLINE_CHANGED_PLAYER_PREFERENCE");
+                    // user.cfg is read for the FPS cap only when the include line is active;
+                    // otherwise, or when user.cfg has no value, options.cfg is read.
+                    var source = System.Text.RegularExpressions.Regex.IsMatch(
+                        text,
+                        @"(?m)^\.include ""user\.cfg""\r?$")
+                        ? LantaBex.FpsConfig.Value(File.ReadAllBytes(user))
+                        : null;
+                    source ??= LantaBex.FpsConfig.Value(File.ReadAllBytes(options));
+                    if (source != "60") throw new InvalidOperationException("INCLUDE_ONLINE_DROPPED_FPS_CAP");
+                    for (var i = 0; i < receipts.Length; i++)
+                        if (!File.ReadAllBytes(receipts[i]).SequenceEqual(archive[i]))
+                            throw new InvalidOperationException("INCLUDE_ONLINE_CHANGED_RECOVERY_RECEIPT");
+                }
             }
+        }
+        finally
+        {
+            // The config is put back as it was at the start, even when a check fails.
+            File.WriteAllText(main, base_, System.Text.Encoding.ASCII);
         }
         Console.WriteLine("PASS installed user include to PLAY: "+(initiallyActive ? "active->commented->active" : "commented->active->commented"));
     }
