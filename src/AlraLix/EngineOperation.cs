@@ -19,7 +19,7 @@ namespace AlraLix {
 		/// <summary>
 		/// The play profile every generation is planned under: the patched executable held at 60 FPS.
 		/// </summary>
-		static readonly string PatchedSixProfile=Core.Hash(Encoding.ASCII.GetBytes("EH_PLAY_PROFILE_V1\n"+Patched+"\n60\n"));
+		static readonly string PatchedSixtyProfile=Core.Hash(Encoding.ASCII.GetBytes("EH_PLAY_PROFILE_V1\n"+Patched+"\n60\n"));
 		static readonly string[] Includes={"swgemu_login.cfg",Live,"swgemu_preload.cfg","options.cfg","user.cfg"};
 		static readonly string[] Folders={"miles","forcefeedback","screenshots",Cache,".elder-generations-v1",AuthorityLedger.DirectoryName,Clean,Anchor,Fps,Settings};
 		/// <summary>
@@ -42,7 +42,7 @@ namespace AlraLix {
 		/// otherwise the copy cached in the client folder is read.
 		/// </summary>
 		internal EngineOperation(HostSession host,TextWriter output,ClientExecutableCatalog catalog,Action<string,long,long> progress){
-			this.host=host??throw new ArgumentNullException("host");this.output=output??throw new ArgumentNullException("output");this.catalog=catalog;this.progress=progress;profile=PatchedSixProfile;}
+			this.host=host??throw new ArgumentNullException("host");this.output=output??throw new ArgumentNullException("output");this.catalog=catalog;this.progress=progress;profile=PatchedSixtyProfile;}
 		internal static bool IsRunningReadOnlyOperation(string operation){return string.Equals(operation,"verify-running",StringComparison.Ordinal);}
 		internal int Run(GenerationRequest request){return Start(request.Arguments(),false);}
 		/// <summary>
@@ -133,9 +133,9 @@ namespace AlraLix {
 		/// The anchor holds the live config as it was before the first generation; until activation
 		/// writes it, the current config stands in for it.
 		/// </summary>
-		StoredState State(bool create,bool recovery=false){stage="generation_anchor";string folder=Path.Combine(root,Anchor),text=Path.Combine(folder,"anchor.txt"),copy=Path.Combine(folder,Live);byte[] config;
-			if(Directory.Exists(folder)||File.Exists(folder)){config=Read(copy);Core.Require(Core.Hash(Read(text,1024))==Core.Hash(AnchorText(config)));}
-			else{config=Read(Path.Combine(root,Live));Core.Require(!Directory.Exists(Path.Combine(root,".elder-generations-v1")));if(create){MakeDirectory(folder);PutNew(copy,config);PutNew(text,AnchorText(config));}}
+		StoredState State(bool create,bool recovery=false){stage="generation_anchor";string folder=Path.Combine(root,Anchor),anchorFile=Path.Combine(folder,"anchor.txt"),copy=Path.Combine(folder,Live);byte[] config;
+			if(Directory.Exists(folder)||File.Exists(folder)){config=Read(copy);Core.Require(Core.Hash(Read(anchorFile,1024))==Core.Hash(AnchorText(config)));}
+			else{config=Read(Path.Combine(root,Live));Core.Require(!Directory.Exists(Path.Combine(root,".elder-generations-v1")));if(create){MakeDirectory(folder);PutNew(copy,config);PutNew(anchorFile,AnchorText(config));}}
 			stage="generation_journal";StoredState state=Store().Inspect(Core.Hash(AnchorText(config)),config,(original,transition)=>Core.Require(transition.Profile==profile&&(!transition.Release.IsSet||Core.Hash(Core.ReplaceOwnedSet(original,original,transition.PreviousRelease,transition.Release))==transition.CandidateSha)));
 			if(state.State=="rollback_pending"&&!recovery)throw new Blocked("rollback_recovery_required");return state;}
 		static byte[] AnchorText(byte[] config){return Encoding.ASCII.GetBytes("EH_LANTABEX_ANCHOR_V1\n"+Core.Hash(config)+"\n");}
@@ -204,7 +204,7 @@ namespace AlraLix {
 		/// The applied generation, its archives, the live config bytes and the executable's cap all
 		/// have to hold; nothing is written.
 		/// </summary>
-		StoredState ValidateRunningPlayState(string root){stage="generation_anchor";Core.Require(profile==PatchedSixProfile&&File.Exists(Path.Combine(root,Anchor,"anchor.txt")));
+		StoredState ValidateRunningPlayState(string root){stage="generation_anchor";Core.Require(profile==PatchedSixtyProfile&&File.Exists(Path.Combine(root,Anchor,"anchor.txt")));
 			var state=State(false);Core.Require((state.State=="applied"||state.State=="rolled_back")&&state.ActiveRelease!=null&&state.Transition!=null);
 			string desired=Value("--manifest-sha");Core.Require(desired==null||desired==state.ActiveRelease.ManifestSha);VerifyArchives(state.ActiveRelease);
 			stage="generation_journal";Core.Require(Core.Hash(Read(Path.Combine(root,Live)))==Config(state));

@@ -88,20 +88,19 @@ internal static class ResolutionConfig
     }
     // Latin-1 maps each byte to one character and back, so bytes outside ASCII are kept as they
     // were; a UTF-8 byte order mark is kept out of the text, so the first header is still seen.
-    private static readonly Encoding Bytes = Encoding.GetEncoding(28591);
     private static int Mark(byte[] bytes) => bytes.AsSpan().StartsWith(new byte[] { 0xEF, 0xBB, 0xBF }) ? 3 : 0;
     internal static System.Drawing.Size? Read(byte[] bytes)
     {
-        Transform(Bytes.GetString(bytes, Mark(bytes), bytes.Length - Mark(bytes)), null, out System.Drawing.Size? configured); return configured;
+        Transform(Encoding.Latin1.GetString(bytes, Mark(bytes), bytes.Length - Mark(bytes)), null, out System.Drawing.Size? configured); return configured;
     }
     internal static byte[] Set(byte[] bytes, System.Drawing.Size value)
     {
         if (!Supported(value)) throw new ArgumentOutOfRangeException(nameof(value));
         int mark = Mark(bytes);
-        string text = Transform(Bytes.GetString(bytes, mark, bytes.Length - mark), value, out _);
+        string text = Transform(Encoding.Latin1.GetString(bytes, mark, bytes.Length - mark), value, out _);
         // Added lines can push a file that was within the limit over it, so the output is checked
         // again.
         if (text.Length + mark > 65_536) throw new InvalidDataException("The settings file exceeds the supported size.");
-        return bytes.Take(mark).Concat(Bytes.GetBytes(text)).ToArray();
+        return bytes.Take(mark).Concat(Encoding.Latin1.GetBytes(text)).ToArray();
     }
 }

@@ -38,7 +38,7 @@ internal static class RunningPlayPolicyTests {
                 // Without a process check installed, Stopped must refuse rather than assume the
                 // game is stopped.
                 Field("runningProcessCheck").SetValue(operation, null); Refuse(() => Method("Stopped").Invoke(operation, null));
-                object profile = typeof(EngineOperation).GetField("PatchedSixProfile", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!.GetValue(null)!;
+                object profile = typeof(EngineOperation).GetField("PatchedSixtyProfile", System.Reflection.BindingFlags.Static | System.Reflection.BindingFlags.NonPublic)!.GetValue(null)!;
                 Field("profile").SetValue(operation, profile);
                 Refuse(() => Method("ValidateRunningPlayState").Invoke(operation, new object[] { root }));
                 Check(Directory.GetFileSystemEntries(root).Length == 0);

@@ -186,7 +186,7 @@ internal static class StockRepairTests
         {
             var root = Directory.CreateDirectory(Path.Combine(temp, "Game")).FullName;
             var sibling = Directory.CreateDirectory(Path.Combine(temp, "StarWarsGalaxies")).FullName;
-            var section = Directory.CreateDirectory(Path.Combine(temp, "SWGEmu")).FullName;
+            var emuFolder = Directory.CreateDirectory(Path.Combine(temp, "SWGEmu")).FullName;
             var good = Asset("test1.tre", [1, 2, 3]);
             var replace = Asset("test2.dll", [4, 5, 6]);
             File.WriteAllBytes(Path.Combine(root, replace.Name), [9, 9, 9]);
@@ -219,12 +219,12 @@ internal static class StockRepairTests
 
             // The SWGEmu folder holds a wrong copy and StarWarsGalaxies the right one, so the
             // restore has to check a candidate before using it and skip the bad source.
-            File.WriteAllBytes(Path.Combine(section, good.Name), [1, 2, 9]);
+            File.WriteAllBytes(Path.Combine(emuFolder, good.Name), [1, 2, 9]);
             File.WriteAllBytes(Path.Combine(sibling, good.Name), [1, 2, 3]);
             // Sources also finds real installations on the machine; the list is narrowed to the
             // temp tree so the test touches only its own files.
             var sources = SeltaLix.StockRepair.Sources(root).Where(p => p.StartsWith(temp, StringComparison.OrdinalIgnoreCase)).ToArray();
-            Check(sources.Contains(sibling) && sources.Contains(section));
+            Check(sources.Contains(sibling) && sources.Contains(emuFolder));
             if (!drivePaths) { Console.WriteLine("SKIP player base repair: the setup-tool check and restores need a Windows drive path (backups and the locked-file check after them skipped too)"); return; }
             using var cancel = new CancellationTokenSource();
             // Cancelling as soon as the first "Restoring" progress arrives must leave no partial
@@ -237,7 +237,7 @@ internal static class StockRepairTests
             catch (StockProblem error) { Check(error.Searched && error.Issues.Length == 1 && error.Issues[0].Asset == replace); }
             Check(File.ReadAllBytes(Path.Combine(root, good.Name)).SequenceEqual<byte>([1, 2, 3]));
 
-            File.WriteAllBytes(Path.Combine(section, replace.Name), [4, 5, 6]);
+            File.WriteAllBytes(Path.Combine(emuFolder, replace.Name), [4, 5, 6]);
             SeltaLix.StockRepair.Restore(root, issues, sources);
             StockAssets.Verify(root, [good, replace], Hash);
             // A second restore of files that are already fixed must still leave exactly one backup
