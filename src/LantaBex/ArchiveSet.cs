@@ -176,8 +176,7 @@ public static class Core
     }
     public static ApprovedChannel ParseApprovedChannel(byte[] bytes)
     {
-        // The size limit reuses MaximumRootEntries as a byte count of 4096.
-        Require(bytes is not null && bytes.Length <= MaximumRootEntries);
+        Require(bytes is not null && bytes.Length <= 4096);
         var root = Obj(new Json(Text(bytes)).Parse(), "schema", "release_id", "manifest_url", "manifest_sha256",
             "manifest_size", "sequence", "previous_pointer_sha256", "guard_sha256");
         var c = new ApprovedChannel { ReleaseId = S(root, "release_id"), ManifestSha = S(root, "manifest_sha256"),
@@ -201,7 +200,7 @@ public static class Core
     public static ChannelApproval ParseChannelApproval(byte[] bytes, Release r, string policy)
     {
         if (r.IsSet) return SetCore.ParseApproval(bytes, r, policy);
-        Require(bytes is not null && bytes.Length <= MaximumRootEntries && Hex(policy) && policy != new string('0', 64));
+        Require(bytes is not null && bytes.Length <= 4096 && Hex(policy) && policy != new string('0', 64));
         var d = Obj(new Json(Text(bytes)).Parse(), "schema", "sequence", "manifest_sha256", "archive_sha256", "archive_name",
             "archive_size", "policy_sha256", "coverage_evidence_sha256", "runtime_evidence_sha256", "staging_guard_sha256",
             "approval_id", "channel", "audience", "scope", "validation", "runtime_validation",
@@ -257,7 +256,7 @@ public static class Core
         Require(Hash(current) == Hash(predecessorCandidate) && oldName != next.Name);
         string text = Text(current);
         Require(current.Length <= 65536);
-        string section = ""; int pos = 0, writeStart = -1, writeEnd = -1, scanned = 0, predecessor = 0, priority = 0;
+        string section = ""; int pos = 0, writeStart = -1, writeEnd = -1, sharedFileSections = 0, predecessor = 0, priority = 0;
         while (pos < text.Length)
         {
             int start = pos, nl = text.IndexOf('\n', pos); int end = nl < 0 ? text.Length : nl;
@@ -274,7 +273,7 @@ public static class Core
                 section = header.Groups[1].Value;
                 // Section names are matched without regard to case, and exactly one SharedFile
                 // header is allowed.
-                if (section.Equals("SharedFile", StringComparison.OrdinalIgnoreCase)) scanned++;
+                if (section.Equals("SharedFile", StringComparison.OrdinalIgnoreCase)) sharedFileSections++;
                 continue;
             }
             Require(!line.StartsWith(".include", StringComparison.OrdinalIgnoreCase));
@@ -291,7 +290,7 @@ public static class Core
         }
         // Exactly one SharedFile section, one maxSearchPriority=26 line and one searchTree_00_26
         // entry must be found, or nothing is rewritten.
-        Require(scanned == 1 && priority == 1 && predecessor == 1 && writeStart >= 0);
+        Require(sharedFileSections == 1 && priority == 1 && predecessor == 1 && writeStart >= 0);
         byte[] result = Encoding.ASCII.GetBytes(text[..writeStart] + next.Name + text[writeEnd..]);
         Require(result.Length <= 65536);
         return result;

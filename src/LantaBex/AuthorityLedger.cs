@@ -139,8 +139,8 @@ namespace LantaBex
             string root = Path.Combine(Path.GetTempPath(), "elder-set-authority-" + Guid.NewGuid().ToString("N")); Directory.CreateDirectory(root);
             try {
                 TestState st = new TestState();
-                string case1 = "lab_custom_authority_" + A.Substring(0, 12) + ".tre";
-                st.m = Json(new { schema = "gartenix-tre-release-v2", release_id = "set-authority", channel = "alpha", predecessor_manifest_sha256 = Zero, files = new[] { new { name = case1, size = 7, sha256 = A, key = "objects/" + A + "/" + case1 } }, load_order = new[] { case1 }, retire = Array.Empty<string>() });
+                string archiveName = "lab_custom_authority_" + A.Substring(0, 12) + ".tre";
+                st.m = Json(new { schema = "gartenix-tre-release-v2", release_id = "set-authority", channel = "alpha", predecessor_manifest_sha256 = Zero, files = new[] { new { name = archiveName, size = 7, sha256 = A, key = "objects/" + A + "/" + archiveName } }, load_order = new[] { archiveName }, retire = Array.Empty<string>() });
                 st.release = Core.Parse(st.m, Core.Hash(st.m));
                 st.guard = st.Guard(Core.SetPolicySha); st.pointer = st.Pointer(st.guard);
                 st.reads = 0; ChannelApproval approval = ChannelAuthority.Confirm(st.m, st.guard, LegacyPolicy, st.Fetch);

@@ -57,8 +57,8 @@ namespace LantaBex
         internal static byte[] FetchOptionalClientCatalog(CancellationToken cancellation)
         {
             // The optional client catalog may be absent or unreachable; that yields null, never a failure.
-            Uri uri = new Uri(Origin + "channels/alpha-client.json");
-            try { return FetchAsync(uri, 32768, cancellation, true).GetAwaiter().GetResult(); }
+            Uri uri = new Uri(Origin + ClientExecutableCatalog.ChannelKey);
+            try { return FetchAsync(uri, ClientExecutableCatalog.MetadataLimit, cancellation, true).GetAwaiter().GetResult(); }
             catch (HttpRequestException) { cancellation.ThrowIfCancellationRequested(); return null; }
             catch (OperationCanceledException) when (!cancellation.IsCancellationRequested) { return null; }
         }

@@ -165,15 +165,15 @@ internal sealed class ClientExecutableCatalog
             {
                 // The image is cloned only when the cap must be changed, leaving the caller's
                 // array untouched.
-                var canonicalHash = image;
+                var canonicalImage = image;
                 if (observed != 30)
                 {
-                    canonicalHash = (byte[])image.Clone();
-                    BinaryPrimitives.WriteSingleLittleEndian(canonicalHash.AsSpan(structure.FpsOffset, 4), 30);
+                    canonicalImage = (byte[])image.Clone();
+                    BinaryPrimitives.WriteSingleLittleEndian(canonicalImage.AsSpan(structure.FpsOffset, 4), 30);
                 }
-                var quick = Core.Hash(canonicalHash);
-                var caps = group.FirstOrDefault(r => r.Sha == quick);
-                if (caps != null) return caps;
+                var canonicalSha = Core.Hash(canonicalImage);
+                var match = group.FirstOrDefault(r => r.Sha == canonicalSha);
+                if (match != null) return match;
             }
         }
         return null;

@@ -71,13 +71,13 @@ internal static class CraftHopperExecutable
         var proposal = (byte[])installed.Clone();
         // The cap float is set to 30 so the hash comparison ignores the user's chosen cap; it is
         // put back after patching.
-        Array.Copy(canonical, 4438, proposal, 4438, 4);
+        Array.Copy(canonical, FpsExecutable.Offset, proposal, FpsExecutable.Offset, 4);
         // Null means the file is already patched.
         if (Hash(proposal) == PatchedSha) return null;
         Rewrite(proposal, true);
         if (Hash(proposal) != PatchedSha)
             throw new InvalidOperationException("FPS_EXECUTABLE_REFUSED");
-        Array.Copy(installed, 4438, proposal, 4438, 4);
+        Array.Copy(installed, FpsExecutable.Offset, proposal, FpsExecutable.Offset, 4);
         return proposal;
     }
 }

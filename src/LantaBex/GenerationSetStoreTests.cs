@@ -55,8 +55,8 @@ internal static class GenerationSetStoreTests
         {
             byte[] baseline = Encoding.ASCII.GetBytes("[SharedFile]\nmaxSearchPriority=26\nsearchTree_00_25=base.tre\n");
             System.IO.File.WriteAllBytes(cfg, baseline);
-            var bag = File("base"); var mod = File("probe");
-            byte[] first = Manifest(new[] { bag }), cumulative = Manifest(new[] { bag, mod }), retired = Manifest(new[] { bag }, false, new[] { mod.Name });
+            var baseEntry = File("base"); var mod = File("probe");
+            byte[] first = Manifest(new[] { baseEntry }), cumulative = Manifest(new[] { baseEntry, mod }), retired = Manifest(new[] { baseEntry }, false, new[] { mod.Name });
             Release r1 = Core.Parse(first, Core.Hash(first)); Release r2 = Core.Parse(cumulative, Core.Hash(cumulative)); Release r3 = Core.Parse(retired, Core.Hash(retired));
             byte[] guard = Encoding.ASCII.GetBytes("synthetic-repeat-guard");
             // The guard digest hashes only the guard bytes, so every transition shares the same

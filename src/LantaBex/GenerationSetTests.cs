@@ -92,7 +92,7 @@ internal static class GenerationSetTests
         Refuse(() => Parse(Encoding.ASCII.GetBytes(Encoding.ASCII.GetString(raw).Replace("\"channel\":\"alpha\"", "\"channel\":\"alpha\",\"unknown\":1"))));
         Check(Core.ParseChannelApproval(Guard(multi), multi, A).ArchiveSha == Core.ArchiveSetSha(multi));
         Refuse(() => Core.ParseChannelApproval(Guard(multi, B), multi, A)); // wrong archive digest
-        Refuse(() => Core.ParseChannelApproval(Guard(multi), multi, B));    // wrong manifest digest
+        Refuse(() => Core.ParseChannelApproval(Guard(multi), multi, B));    // wrong policy digest
         // Changing the permission model text must make the approval invalid.
         Refuse(() => Core.ParseChannelApproval(Encoding.ASCII.GetBytes(Encoding.ASCII.GetString(Guard(multi)).Replace("complete-set-order-retirements-and-exclusions-verified", "cumulative-content-and-exclusions-verified")), multi, A));
         Release gunManifest = Parse(Manifest(new[] { File("gunslinger", A) }));

@@ -74,7 +74,7 @@ string expectedParent=anchorReceipt;byte[]expectedOriginal=anchorConfig;Transiti
 // rollback receipt as its parent, advancing the authority tip past
 // the old pair without weakening that pair's original/candidate
 // predecessor check.
-if(intent){if(all.Count>0){Require(rolled);expectedParent=Hash(Marker(next,"rolled-back"));expectedOriginal=next.Original;latest=next;continue;}string state=Classify(dir,next,visible);Require(state!="recovery_required");if(rolled)Require(state=="not_applied");StoredState pending=new StoredState{Tip=rolled?Hash(Marker(next,"rolled-back")):Hash(next.Receipt),Transition=next,State=rolled&&state=="not_applied"?"rolled_back":"rollback_pending",ActiveRelease=state=="applied"?next.Release:active};return pending;}
+if(intent){if(all.Count>0){Require(rolled);expectedParent=Hash(Marker(next,"rolled-back"));expectedOriginal=next.Original;latest=next;continue;}string state=Classify(dir,next,visible);Require(state!="recovery_required");if(rolled)Require(state=="not_applied");return new StoredState{Tip=rolled?Hash(Marker(next,"rolled-back")):Hash(next.Receipt),Transition=next,State=rolled&&state=="not_applied"?"rolled_back":"rollback_pending",ActiveRelease=state=="applied"?next.Release:active};}
 // A later transition can only begin after the earlier one has been
 // driven forward.  Historical rolled-back pairs remain in the index,
 // proving their exact provenance through every later compensation.
