@@ -65,8 +65,8 @@ internal static class ClientSessions
         // then read from an open handle, so the stored image is the resolved file rather than the
         // name the process reported.
         LaunchSafety.EnsureNoLinks(path, false);
-        using var vector = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
-        return LaunchSafety.FinalPath(vector.SafeFileHandle);
+        using var file = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete);
+        return LaunchSafety.FinalPath(file.SafeFileHandle);
     }
     /// <summary>
     /// The caller owns the returned identities and must dispose them. On any unexpected failure the
@@ -134,13 +134,13 @@ internal static class ClientSessions
         /// </summary>
         internal void ValidateForReadOnly()
         {
-            var setupWindow = new List<Identity>();
+            var setups = new List<Identity>();
             try
             {
-                setupWindow = Discover("SwgClientSetup_r");
-                if (setupWindow.Any(x => x.IsAlive() && string.Equals(x.Root, root, StringComparison.OrdinalIgnoreCase))) throw new InvalidOperationException("Close client setup before opening another game client.");
+                setups = Discover("SwgClientSetup_r");
+                if (setups.Any(x => x.IsAlive() && string.Equals(x.Root, root, StringComparison.OrdinalIgnoreCase))) throw new InvalidOperationException("Close client setup before opening another game client.");
             }
-            finally { foreach (var setup in setupWindow) setup.Dispose(); }
+            finally { foreach (var setup in setups) setup.Dispose(); }
             foreach (var identity in identities) identity.Validate();
             using var now = Acquire(root);
             // Clients are keyed by id and creation time together, since an id alone can be reused.
@@ -244,9 +244,8 @@ internal static class ClientSessions
             Directory.CreateDirectory(directory);
             LaunchSafety.EnsureNoLinks(directory, false);
             LaunchSafety.EnsureNoLinks(path, true);
-            // At most Maximum + 125 records, that is 128, are written, matching the cap that Read
-            // accepts.
-            var bytes = JsonSerializer.SerializeToUtf8Bytes(records.Take(Maximum + 125));
+            // At most 128 records are written, matching the cap that Read accepts.
+            var bytes = JsonSerializer.SerializeToUtf8Bytes(records.Take(128));
             var temporary = Path.Combine(directory, "sessions-" + Guid.NewGuid().ToString("N") + ".tmp");
             // The data is written to a unique temporary file and flushed to disk before it
             // replaces the ledger by move, so readers never see a partly written file.
@@ -277,12 +276,12 @@ internal static class ClientSessions
         {
             foreach (var identity in all)
             {
-                bool current;
-                if (!identity.IsAlive()) current = false;
-                else current = string.Equals(identity.Root, currentRoot, StringComparison.OrdinalIgnoreCase) || records.Any(x => x.Id == identity.Id && x.Created == identity.Created && string.Equals(x.Image, identity.Image, StringComparison.OrdinalIgnoreCase));
+                bool counted;
+                if (!identity.IsAlive()) counted = false;
+                else counted = string.Equals(identity.Root, currentRoot, StringComparison.OrdinalIgnoreCase) || records.Any(x => x.Id == identity.Id && x.Created == identity.Created && string.Equals(x.Image, identity.Image, StringComparison.OrdinalIgnoreCase));
                 // Each counted client is verified here, so a client whose identity has changed
                 // makes the whole acquisition fail.
-                if (current) { identity.Validate(); alive.Add(identity); }
+                if (counted) { identity.Validate(); alive.Add(identity); }
                 else identity.Dispose();
             }
             return new GlobalSnapshot(alive);

@@ -25,7 +25,7 @@ internal static class CraftHopperPolicy
 		using (var input = LaunchSafety.LeaseAdmittedGame(root, false,
 			false, null))
 		{
-			current = new byte[22061142];
+			current = new byte[AlraLix.StockAssets.StockGame.Size];
 			input.ReadExactly(current);
 		}
 		var proposed = CraftHopperExecutable.Propose(current);

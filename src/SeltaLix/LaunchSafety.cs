@@ -136,8 +136,8 @@ internal static class LaunchSafety
         {
             VerifyOpenPath(stream, path);
             catalog ??= LantaBex.ClientExecutableCatalog.ReadCached(root,
-                "MFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEDrADOtciqJ72mf5MbErl8x+If3PZ9h1WJLUyRPg1aEkrK5oi8PjgXe6cpFwOAR99pQpvNd6ageYmAncBKLStsw==");
-            Need(stream.Length == 22061142 ||
+                LantaBex.ClientExecutableCatalog.PublicKey);
+            Need(stream.Length == AlraLix.StockAssets.StockGame.Size ||
                 (catalog?.SupportsSize(stream.Length) ?? false), "GAME_SIZE_REFUSED");
             var bytes = new byte[(int)stream.Length];
             stream.ReadExactly(bytes);

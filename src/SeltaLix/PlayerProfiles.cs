@@ -165,7 +165,7 @@ internal static class PlayerProfiles
         // A unique temporary sibling keeps a half-written copy from ever appearing under the final
         // profile name.
         var partial = destination + ".eh-copy-" + Guid.NewGuid().ToString("N");
-        var moved = false;
+        var created = false;
         try
         {
             using (var output = new FileStream(partial, FileMode.CreateNew,
@@ -173,7 +173,7 @@ internal static class PlayerProfiles
             {
                 // Set only once the partial file exists, so the finally block deletes a file that
                 // was really created.
-                moved = true;
+                created = true;
                 var buffer = new byte[64 * 1024];
                 int read;
                 while ((read = input.Read(buffer)) != 0)
@@ -185,11 +185,11 @@ internal static class PlayerProfiles
             // No overwrite: a concurrently created SWG profile wins.
             File.Move(partial, destination, false);
             // After a successful move there is no partial file left to delete.
-            moved = false;
+            created = false;
         }
         finally
         {
-            if (moved)
+            if (created)
             {
                 File.Delete(partial);
             }

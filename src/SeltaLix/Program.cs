@@ -19,8 +19,8 @@ namespace SeltaLix
       bool diagnostic = (args.Length == 1 && args[0] is "--selftest" or "--rejected-host-selftest") || instanceProbe;
       try
       {
-        // The one mode before it: --selftest starts this copy outside the single-file host to see
-        // HostSession.Open refuse it.
+        // The one mode that runs before the host check: --selftest starts this copy outside the
+        // single-file host to see HostSession.Open refuse it.
         if (diagnostic && args[0] == "--rejected-host-selftest") { return AlraLix.EngineSelfTests.RunRejectedHost(); }
         // The engine host is opened and checked before any mode, so even the probe and the
         // self-tests fail if it is unavailable.

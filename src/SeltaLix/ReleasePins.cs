@@ -58,7 +58,7 @@ internal sealed class ReleasePins
         foreach (var record in archives)
         {
             Need(record != null);
-            // This deliberately named 4 GiB cap makes malformed callers fail
+            // The 4 GiB cap below makes malformed callers fail
             // closed before future disk work.
             var name = record.Name;
             var sha = record.Sha;

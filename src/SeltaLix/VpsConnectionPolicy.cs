@@ -56,19 +56,19 @@ namespace SeltaLix
         // before the header fails.
         Core.Require(section && separator > 0);
         string key = line.Substring(0, separator).Trim();
-        string value2 = line.Substring(separator + 1).Trim();
+        string setting = line.Substring(separator + 1).Trim();
         if (key.Equals("loginServerAddress0", StringComparison.OrdinalIgnoreCase))
         {
           // Only DNS names and IPv4 literals are accepted, and the address key may appear once.
           // IPv6 and unparseable hosts fail.
-          Core.Require(!address && Uri.CheckHostName(value2) is UriHostNameType.Dns or UriHostNameType.IPv4);
+          Core.Require(!address && Uri.CheckHostName(setting) is UriHostNameType.Dns or UriHostNameType.IPv4);
           address = true;
         }
         else if (key.Equals("loginServerPort0", StringComparison.OrdinalIgnoreCase))
         {
           // NumberStyles.None rejects signs, spaces and separators, so "+80" or " 80" fail. The
           // value must lie in 1..65535 and may appear once.
-          Core.Require(!port && int.TryParse(value2, NumberStyles.None, CultureInfo.InvariantCulture, out int parsed) && parsed >= 1 && parsed <= 65535);
+          Core.Require(!port && int.TryParse(setting, NumberStyles.None, CultureInfo.InvariantCulture, out int parsed) && parsed >= 1 && parsed <= 65535);
           port = true;
         }
         else
@@ -188,7 +188,7 @@ namespace SeltaLix
   internal static class WritableClientCopy
   {
     internal static string Destination => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "GarteNix", "Game");
-    private static bool CoordinationFile(string name) { return name.Equals(".gartenix-client.lock", StringComparison.OrdinalIgnoreCase) || name.Equals(".alralix-lock", StringComparison.OrdinalIgnoreCase); }
+    private static bool CoordinationFile(string name) { return name.Equals(LaunchSafety.ClientLockName, StringComparison.OrdinalIgnoreCase) || name.Equals(".alralix-lock", StringComparison.OrdinalIgnoreCase); }
     private static bool Cache(string name) { return name.Equals("gartenix-update-cache", StringComparison.OrdinalIgnoreCase); }
 
     internal static bool IsCleanSource(string root)
@@ -248,11 +248,11 @@ namespace SeltaLix
         }
       }
       Scan(source);
-      string parent = Path.GetPathRoot(destination);
-      var drive = new DriveInfo(parent);
+      string driveRoot = Path.GetPathRoot(destination);
+      var drive = new DriveInfo(driveRoot);
       // Only file bytes are counted, so filesystem overhead is not reserved. For example, 5 GiB is
       // reported as "5.0 GB".
-      if (drive.AvailableFreeSpace < total) { throw new InvalidOperationException($"The game copy needs {total / 1024.0 / 1024 / 1024:0.0} GB free on {parent}."); }
+      if (drive.AvailableFreeSpace < total) { throw new InvalidOperationException($"The game copy needs {total / 1024.0 / 1024 / 1024:0.0} GB free on {driveRoot}."); }
       string containing = Path.GetDirectoryName(destination);
       Directory.CreateDirectory(containing);
       LaunchSafety.EnsureNoLinks(containing, false);
@@ -293,7 +293,7 @@ namespace SeltaLix
           }
         }
         token.ThrowIfCancellationRequested();
-        PlayerProfiles.CopyIfMissing(stage, Path.Combine(source, "profiles"), PlayerProfiles.VirtualStoreSource(source), token);
+        PlayerProfiles.CopyIfMissing(stage, Path.Combine(source, PlayerProfiles.FolderName), PlayerProfiles.VirtualStoreSource(source), token);
         token.ThrowIfCancellationRequested();
         // The clean check is repeated after copying, because launcher records that appeared
         // meanwhile would make the copy inconsistent.
@@ -337,12 +337,12 @@ namespace SeltaLix
       {
         using (var identity = System.Security.Principal.WindowsIdentity.GetCurrent())
         {
-          var security2 = info.GetAccessControl(System.Security.AccessControl.AccessControlSections.Access);
-          security2.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(
+          var restricted = info.GetAccessControl(System.Security.AccessControl.AccessControlSections.Access);
+          restricted.AddAccessRule(new System.Security.AccessControl.FileSystemAccessRule(
             identity.User!,
             System.Security.AccessControl.FileSystemRights.CreateFiles | System.Security.AccessControl.FileSystemRights.AppendData,
             System.Security.AccessControl.AccessControlType.Deny));
-          info.SetAccessControl(security2);
+          info.SetAccessControl(restricted);
         }
         var catalog = new Controller.Catalog { Channel = new ApprovedChannel { ManifestSha = new string('a', 64) } };
         var controller = new Controller(null, default);
