@@ -20,8 +20,8 @@ static class MultiTreControllerTests
 
     internal static void Run()
     {
-        var baseFile = file("base", LantaBex.Core.Hash([1, 2, 3]), 3);
-        var module = file("probe", LantaBex.Core.Hash([4, 5]), 2);
+        var baseFile = ArchiveFile("base", LantaBex.Core.Hash([1, 2, 3]), 3);
+        var module = ArchiveFile("probe", LantaBex.Core.Hash([4, 5]), 2);
         // Factory rather than a shared instance: each case below mutates its own copy, so no case
         // can leak into the next.
         LantaBex.Release release() => new()
@@ -47,18 +47,18 @@ static class MultiTreControllerTests
         // The same archive listed twice must be refused, not collapsed into one pin.
         duplicate.Files = [baseFile, baseFile];
         Reject(() => ReleasePins.Snapshot(duplicate));
-        var reverse = release();
+        var incomplete = release();
         // A load order that leaves out a listed file must be refused.
-        reverse.LoadOrder = [baseFile.Name];
-        Reject(() => ReleasePins.Snapshot(reverse));
+        incomplete.LoadOrder = [baseFile.Name];
+        Reject(() => ReleasePins.Snapshot(incomplete));
         var gunslinger = release();
         // A second file that reuses the module's hash under a different name must be refused even
         // though the hash itself is well-formed.
-        gunslinger.Files = [baseFile, file("gunslinger", module.Sha, 2)];
+        gunslinger.Files = [baseFile, ArchiveFile("gunslinger", module.Sha, 2)];
         Reject(() => ReleasePins.Snapshot(gunslinger));
         var malformed = release();
         // An all-zero hash is used only as a value that must not be accepted as a file identity.
-        malformed.Files = [baseFile, file("bad", new string('0', 64), 2)];
+        malformed.Files = [baseFile, ArchiveFile("bad", new string('0', 64), 2)];
         Reject(() => ReleasePins.Snapshot(malformed));
 
         // With two archives at priorities 26 and 27, the declared maximum has to be exactly 27 for
@@ -91,7 +91,7 @@ static class MultiTreControllerTests
             configured + ".include other.cfg\n", release()));
         // A release described by its own single file, not by a file list: it expects exactly one
         // archive at priority 26.
-        var moduleOnly = new LantaBex.Release
+        var baseOnly = new LantaBex.Release
         {
             ManifestSha = new string('b', 64),
             Name = baseFile.Name,
@@ -100,10 +100,10 @@ static class MultiTreControllerTests
             Size = 3
         };
         // The two-archive configuration must not match a release that pins only one archive.
-        Need(!Controller.MatchesArchiveConfiguration(configured, moduleOnly));
+        Need(!Controller.MatchesArchiveConfiguration(configured, baseOnly));
         Need(Controller.MatchesArchiveConfiguration(
             "[SharedFile]\nmaxSearchPriority=26\n" +
-            $"searchTree_00_26={baseFile.Name}\n", moduleOnly));
+            $"searchTree_00_26={baseFile.Name}\n", baseOnly));
 
         var root = Path.Combine(Path.GetTempPath(),
             "GarteNix-MultiTre-Test-" + Guid.NewGuid().ToString("N"));
@@ -152,7 +152,7 @@ static class MultiTreControllerTests
     /// The file name and object key both carry the first 12 hex characters of the hash, so two
     /// labels with the same hash still get distinct names.
     /// </summary>
-    internal static LantaBex.ArchiveEntry file(string label, string sha,
+    internal static LantaBex.ArchiveEntry ArchiveFile(string label, string sha,
         long size) => new()
     {
         Name = "lab_custom_" + label + "_" + sha[..12] + ".tre",
@@ -182,7 +182,7 @@ static class OfflineIdentityTests
     /// <summary>
     /// Exit code 53 with NOT_INSTALLED: installed generation and the hash that was asked for.
     /// </summary>
-    static Controller.EngineResult Other(string installed, string desired) =>
+    static Controller.EngineResult NotInstalled(string installed, string desired) =>
         Controller.ParseEngineResult(53,
             "EHGEN1|NOT_INSTALLED|" + installed + "|" + desired + "\n");
     static void Need(bool value)
@@ -205,7 +205,7 @@ static class OfflineIdentityTests
         // the first.
         Controller.Catalog? selected = Controller.SelectOfflineCandidate(
             [old, current], Config,
-            item => { calls++; return item == old ? Other(C, A) : Active(C, Config); });
+            item => { calls++; return item == old ? NotInstalled(C, A) : Active(C, Config); });
         // Only the candidate the engine reports ACTIVE is chosen and marked Offline; the skipped
         // one stays unmarked.
         Need(ReferenceEquals(selected, current) && selected.Offline && calls == 2 && !old.Offline);
@@ -214,17 +214,17 @@ static class OfflineIdentityTests
         // not prefer newest.
         selected = Controller.SelectOfflineCandidate(
             [newer, current], Config,
-            item => item == newer ? Other(C, B) : Active(C, Config));
+            item => item == newer ? NotInstalled(C, B) : Active(C, Config));
         Need(ReferenceEquals(selected, current));
         // With the same pair in reverse order, the same candidate is picked.
         selected = Controller.SelectOfflineCandidate(
             [current, old], Config,
-            item => item == old ? Other(C, A) : Active(C, Config));
+            item => item == old ? NotInstalled(C, A) : Active(C, Config));
         Need(ReferenceEquals(selected, current));
 
         // With no ACTIVE answer there is nothing to choose, so selection must throw rather than
         // return null.
-        Reject(() => Controller.SelectOfflineCandidate([old], Config, _ => Other(C, A)));
+        Reject(() => Controller.SelectOfflineCandidate([old], Config, _ => NotInstalled(C, A)));
         // Two candidates both claiming ACTIVE are ambiguous and must be refused.
         Reject(() => Controller.SelectOfflineCandidate([old, current], Config,
             item => Active(item.Channel.ManifestSha, Config)));
@@ -234,16 +234,16 @@ static class OfflineIdentityTests
         // A skipped candidate that reports a different installed generation contradicts the active
         // one and must fail.
         Reject(() => Controller.SelectOfflineCandidate([old, current], Config,
-            item => item == old ? Other(B, A) : Active(C, Config)));
+            item => item == old ? NotInstalled(B, A) : Active(C, Config)));
         // ACTIVE with a config hash other than the expected one must not be accepted.
         Reject(() => Controller.SelectOfflineCandidate([current], Config,
             _ => Active(C, A)));
         // NOT_INSTALLED that names the installed generation as the one wanted contradicts itself.
         Reject(() => Controller.SelectOfflineCandidate([current], Config,
-            _ => Other(C, C)));
+            _ => NotInstalled(C, C)));
         // NOT_INSTALLED has to echo the candidate's own hash; a different wanted hash is rejected.
         Reject(() => Controller.SelectOfflineCandidate([old], Config,
-            _ => Other(C, B)));
+            _ => NotInstalled(C, B)));
         // The exit code must agree with the status word; 53 with ACTIVE is rejected.
         Reject(() => Controller.SelectOfflineCandidate([current], Config,
             _ => Controller.ParseEngineResult(53,

@@ -359,7 +359,7 @@ internal static class DownloadStore {
                                             Stream output, IProgress<LauncherProgress>? progress,
                                             CancellationToken token) {
         // Size must be between 4 KiB and 64 MiB (4096 to 67108864 bytes).
-        Require(LaunchSafety.IsSha(revision.Sha) && revision.Size is >= 4096 and <= 67108864,
+        Require(LaunchSafety.IsSha(revision.Sha) && revision.Size is >= 4096 and <= LantaBex.ClientExecutableCatalog.GameLimit,
                 "CLIENT_DOWNLOAD_PIN");
         var origin = new Uri("https://" + Host + "/" + revision.ObjectKey,
                              UriKind.Absolute);

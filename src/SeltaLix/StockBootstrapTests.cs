@@ -250,10 +250,10 @@ internal static class StockRepair
             LaunchSafety.EnsureNoLinks(update, true);
             Directory.CreateDirectory(update);
             LaunchSafety.EnsureNoLinks(update, false);
-            var token_ = Guid.NewGuid().ToString("N");
-            var partial = Path.Combine(update, token_ + ".partial");
+            var stageId = Guid.NewGuid().ToString("N");
+            var partial = Path.Combine(update, stageId + ".partial");
             var destination = Path.Combine(target, issueAsset.Name);
-            var backup = Path.Combine(update, token_ + "-" + issueAsset.Name + ".before");
+            var backup = Path.Combine(update, stageId + "-" + issueAsset.Name + ".before");
             // An optional file with no source and no download is moved into backup instead of
             // staying in place as a bad file.
             if (source == null && !download)
@@ -337,18 +337,18 @@ internal static class UserIncludeOnlineTests
         var main = Path.Combine(root, "swgemu.cfg");
         var options = Path.Combine(root, "options.cfg");
         var user = Path.Combine(root, "user.cfg");
-        var base_ = File.ReadAllText(main, System.Text.Encoding.ASCII);
+        var original = File.ReadAllText(main, System.Text.Encoding.ASCII);
         var initial = initiallyActive ? ".include \"user.cfg\"" : "# .include \"user.cfg\"";
         var other = initiallyActive ? "# .include \"user.cfg\"" : ".include \"user.cfg\"";
-        var index = base_.IndexOf(initial, StringComparison.Ordinal);
+        var index = original.IndexOf(initial, StringComparison.Ordinal);
         // An active-include starting state must have no commented include lines, or the swap below
         // would produce a config with both shapes.
         if (index < 0 || (initiallyActive &&
-                          (base_.Contains("# .include \"user.cfg\"", StringComparison.Ordinal) ||
-                           base_.Contains("#.include \"user.cfg\"", StringComparison.Ordinal))))
+                          (original.Contains("# .include \"user.cfg\"", StringComparison.Ordinal) ||
+                           original.Contains("#.include \"user.cfg\"", StringComparison.Ordinal))))
             throw new InvalidOperationException("INCLUDE_ONLINE_MISSING_INITIAL_SHAPE");
         // Only the first match is swapped to the other include shape.
-        var swapped = base_[..index] + other + base_[(index + initial.Length)..];
+        var swapped = original[..index] + other + original[(index + initial.Length)..];
         var receipts = new[]
         {
             Path.Combine(root, ".elder-public-clean-v2", "record.txt"),
@@ -356,7 +356,7 @@ internal static class UserIncludeOnlineTests
             Path.Combine(root, ".elder-managed-settings-v2", "receipt.txt"),
             Path.Combine(root, ".elder-fps-v1", "policy.txt")
         };
-        var archive = receipts.Select(File.ReadAllBytes).ToArray();
+        var receiptBytes = receipts.Select(File.ReadAllBytes).ToArray();
         var hadResolution = AlraLix.ResolutionConfig.ReadFolder(root);
         // The shapes run in this order: swapped, then the no-space comment variant, then the
         // original, so each run ends with the config as it was at the start.
@@ -365,8 +365,8 @@ internal static class UserIncludeOnlineTests
             swapped,
             initiallyActive
                 ? swapped.Replace("# .include \"user.cfg\"", "#.include \"user.cfg\"", StringComparison.Ordinal)
-                : base_.Replace("# .include \"user.cfg\"", "#.include \"user.cfg\"", StringComparison.Ordinal),
-            base_
+                : original.Replace("# .include \"user.cfg\"", "#.include \"user.cfg\"", StringComparison.Ordinal),
+            original
         };
         try
         {
@@ -395,7 +395,7 @@ internal static class UserIncludeOnlineTests
                     source ??= LantaBex.FpsConfig.Value(File.ReadAllBytes(options));
                     if (source != "60") throw new InvalidOperationException("INCLUDE_ONLINE_DROPPED_FPS_CAP");
                     for (var i = 0; i < receipts.Length; i++)
-                        if (!File.ReadAllBytes(receipts[i]).SequenceEqual(archive[i]))
+                        if (!File.ReadAllBytes(receipts[i]).SequenceEqual(receiptBytes[i]))
                             throw new InvalidOperationException("INCLUDE_ONLINE_CHANGED_RECOVERY_RECEIPT");
                 }
             }
@@ -403,7 +403,7 @@ internal static class UserIncludeOnlineTests
         finally
         {
             // The config is put back as it was at the start, even when a check fails.
-            File.WriteAllText(main, base_, System.Text.Encoding.ASCII);
+            File.WriteAllText(main, original, System.Text.Encoding.ASCII);
         }
         Console.WriteLine("PASS installed user include to PLAY: "+(initiallyActive ? "active->commented->active" : "commented->active->commented"));
     }
