@@ -182,8 +182,8 @@ public sealed class Controller
     {
         byte[] rawLive = ReadBounded(Path.Combine(root, "swgemu_live.cfg"), 65536);
         string config = Encoding.ASCII.GetString(rawLive);
-        string liveConfig = Core.Hash(rawLive);
-        string authority = Path.Combine(root, ".elder-channel-authority-v1");
+        string liveConfigSha = Core.Hash(rawLive);
+        string authority = Path.Combine(root, AuthorityLedger.DirectoryName);
         LaunchSafety.EnsureNoLinks(authority, false);
         Require(Directory.Exists(authority));
         List<Catalog> candidates = [];
@@ -191,7 +191,7 @@ public sealed class Controller
         foreach (string folder in Directory.EnumerateFileSystemEntries(authority))
         {
             cancellation.ThrowIfCancellationRequested();
-            Require(++entries <= 512 && Directory.Exists(folder));
+            Require(++entries <= AuthorityLedger.MaximumAuthorities && Directory.Exists(folder));
             LaunchSafety.EnsureNoLinks(folder, false);
             Catalog bundle = ValidateCatalog(
                 ReadBounded(Path.Combine(folder, "pointer.json"), 4096),
@@ -202,7 +202,7 @@ public sealed class Controller
         }
         // The verifier runs under the client lock in read-only mode when clients are running, so
         // cached metadata is only compared, never rewritten.
-        return SelectOfflineCandidate(candidates, liveConfig, item => Run(
+        return SelectOfflineCandidate(candidates, liveConfigSha, item => Run(
             CacheContext(root, item, runningClients),
             runningClients ? AlraLix.GenerationAction.VerifyRunning
                 : AlraLix.GenerationAction.VerifyInstalled));
@@ -216,7 +216,7 @@ public sealed class Controller
         // rather than returning null.
         Require(candidates.Count >= 1 && candidates.Count <= 512 && IsSha(configSha) && configSha != Zero);
         Catalog? selected = null;
-        string? expectedLiveConfig = null;
+        string? expectedActive = null;
         HashSet<string> releases = new(StringComparer.Ordinal);
         foreach (Catalog candidate in candidates)
         {
@@ -226,8 +226,8 @@ public sealed class Controller
             Require(result.Hashes.Length == 2 && IsSha(result.Hashes[0]) && result.Hashes[0] != Zero);
             // The first result fixes the expected active hash; every later candidate must report
             // the same first hash.
-            if (expectedLiveConfig is null) expectedLiveConfig = result.Hashes[0];
-            else Require(expectedLiveConfig == result.Hashes[0]);
+            if (expectedActive is null) expectedActive = result.Hashes[0];
+            else Require(expectedActive == result.Hashes[0]);
             // For NOT_INSTALLED, the second hash must equal this candidate's release, and the
             // first hash must differ from it.
             if (result.Code == 53 && result.Name == "NOT_INSTALLED")
@@ -252,16 +252,16 @@ public sealed class Controller
     internal Context CacheContext(string root, Catalog bundle, bool readOnly = false)
     {
         cancellation.ThrowIfCancellationRequested();
-        string root0 = Path.Combine(root, "gartenix-update-cache", bundle.Channel.ManifestSha);
-        int playerFolders = 0;
+        string cacheFolder = Path.Combine(root, "gartenix-update-cache", bundle.Channel.ManifestSha);
+        int rootEntries = 0;
         foreach (string entry in Directory.EnumerateFileSystemEntries(root))
         {
             // Only names that PlayerProfiles does not recognize are counted toward the 4096-entry
             // bound.
-            if (!PlayerProfiles.IsFolderName(Path.GetFileName(entry))) Require(++playerFolders <= 4096);
+            if (!PlayerProfiles.IsFolderName(Path.GetFileName(entry))) Require(++rootEntries <= MaximumRootEntries);
         }
         // Leaves room for four more entries under the bound.
-        Require(playerFolders + 4 <= 4096);
+        Require(rootEntries + 4 <= MaximumRootEntries);
         try
         {
             using var guard = LaunchSafety.AcquireClientLock(root, true);
@@ -269,14 +269,14 @@ public sealed class Controller
             // hash; otherwise they are written, or kept if identical.
             if (readOnly)
             {
-                Require(Hash(ReadBounded(Path.Combine(root0, "manifest.json"), 262144)) == Hash(bundle.Manifest));
-                Require(Hash(ReadBounded(Path.Combine(root0, "publication-guard.json"), 4096)) == Hash(bundle.Guard));
+                Require(Hash(ReadBounded(Path.Combine(cacheFolder, "manifest.json"), 262144)) == Hash(bundle.Manifest));
+                Require(Hash(ReadBounded(Path.Combine(cacheFolder, "publication-guard.json"), 4096)) == Hash(bundle.Guard));
             }
             else
             {
-                MakeDirectories(root0);
-                StoreMetadata(root0, "manifest.json", bundle.Manifest);
-                StoreMetadata(root0, "publication-guard.json", bundle.Guard);
+                MakeDirectories(cacheFolder);
+                StoreMetadata(cacheFolder, "manifest.json", bundle.Manifest);
+                StoreMetadata(cacheFolder, "publication-guard.json", bundle.Guard);
             }
         }
         catch (Exception error) when (!readOnly && ClientFolderWriteException.IsDenied(error))
@@ -285,8 +285,8 @@ public sealed class Controller
         }
         return new()
         {
-            Root = root, Bundle = bundle, ManifestPath = Path.Combine(root0, "manifest.json"),
-            GuardPath = Path.Combine(root0, "publication-guard.json"),
+            Root = root, Bundle = bundle, ManifestPath = Path.Combine(cacheFolder, "manifest.json"),
+            GuardPath = Path.Combine(cacheFolder, "publication-guard.json"),
             RunningClients = readOnly
         };
     }
@@ -309,10 +309,10 @@ public sealed class Controller
                 line.StartsWith(";", StringComparison.Ordinal)) continue;
             if (line.StartsWith("[", StringComparison.Ordinal))
             {
-                Match section0 = Regex.Match(line, @"\A\[([A-Za-z0-9_/]+)\]\z");
+                Match header = Regex.Match(line, @"\A\[([A-Za-z0-9_/]+)\]\z");
                 // A malformed section header rejects the whole file instead of being skipped.
-                if (!section0.Success) return false;
-                section = section0.Groups[1].Value;
+                if (!header.Success) return false;
+                section = header.Groups[1].Value;
                 if (section.Equals("SharedFile", StringComparison.OrdinalIgnoreCase)) shared++;
                 continue;
             }
@@ -334,13 +334,13 @@ public sealed class Controller
             // with a space inside its value, rejects.
             if (Regex.IsMatch(line, @"\AsearchTree_00_",
                 RegexOptions.IgnoreCase | RegexOptions.CultureInvariant)) return false;
-            Match priority0 = Regex.Match(line,
+            Match priorityMatch = Regex.Match(line,
                 @"\AmaxSearchPriority\s*=\s*([0-9]+)\s*\z",
                 RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
-            if (priority0.Success)
+            if (priorityMatch.Success)
             {
                 if (!section.Equals("SharedFile", StringComparison.OrdinalIgnoreCase) ||
-                    !int.TryParse(priority0.Groups[1].Value, out priority)) return false;
+                    !int.TryParse(priorityMatch.Groups[1].Value, out priority)) return false;
                 priorityRows++;
             }
         }
@@ -460,12 +460,12 @@ public sealed class Controller
         // still target the same release.
         if (context.State.PatchRequired)
         {
-            var preview0 = Run(context, AlraLix.GenerationAction.PatchPreview);
-            RequireResult(preview0, 45, "PATCH_PREVIEW", 2);
-            Expected(preview0.Hashes[1], Patched);
+            var patchPreview = Run(context, AlraLix.GenerationAction.PatchPreview);
+            RequireResult(patchPreview, 45, "PATCH_PREVIEW", 2);
+            Expected(patchPreview.Hashes[1], Patched);
             cancellation.ThrowIfCancellationRequested();
-            var patched0 = Run(context, AlraLix.GenerationAction.PatchApply, preview0.Hashes[0], preview0.Hashes[1]);
-            RequireResult(patched0, 46, "PATCHED", 1); Expected(patched0.Hashes[0], Patched);
+            var patchApplied = Run(context, AlraLix.GenerationAction.PatchApply, patchPreview.Hashes[0], patchPreview.Hashes[1]);
+            RequireResult(patchApplied, 46, "PATCHED", 1); Expected(patchApplied.Hashes[0], Patched);
             Context patched = InspectCore(context.Root);
             Expected(patched.Bundle.Channel.ManifestSha, context.Bundle.Channel.ManifestSha);
             Require(!patched.State.PatchRequired && !patched.State.Offline);
@@ -576,7 +576,7 @@ public sealed class Controller
         catch (ClientLimitException)
         {
             context.State.ClientLimitReached = true;
-            context.State.Message = "You can only have up to three characters logged in at once. Opening another client won’t let you log in with more, so this action has been cancelled.";
+            context.State.Message = ClientSessions.LimitMessage;
             Report(context.State.Message, phase: LauncherPhase.Checking);
             return context.State;
         }
@@ -615,7 +615,7 @@ public sealed class Controller
         catch (ClientLimitException)
         {
             context.State.ClientLimitReached = true;
-            context.State.Message = "You can only have up to three characters logged in at once. Opening another client won’t let you log in with more, so this action has been cancelled.";
+            context.State.Message = ClientSessions.LimitMessage;
             return context.State;
         }
         context.State.ClientLimitReached = false;
@@ -627,7 +627,7 @@ public sealed class Controller
     LauncherState SetupCore(string input)
     {
         Context context = InspectCore(input);
-        if (!LaunchSafety.SetupAvailable(Path.Combine(context.Root, "SwgClientSetup_r.exe")))
+        if (!LaunchSafety.SetupAvailable(Path.Combine(context.Root, LaunchSafety.SetupName)))
         {
             LauncherState state = CompleteReadiness(context);
             state.Message = "This installation has no compatible Client Setup tool. Use PLAY when your game is ready.";
@@ -693,8 +693,8 @@ public sealed class Controller
         // disposes it, or the ReadySession takes it over.
         AlraLix.HostSession host = actionHost ??= AlraLix.HostSession.Open(
             (done, total) => Report("Verifying launcher...", done, total, LauncherPhase.Verifying));
-        using StringWriter stderr = new(System.Globalization.CultureInfo.InvariantCulture);
-        using var engine = new AlraLix.EngineOperation(host, stderr, null,
+        using StringWriter output = new(CultureInfo.InvariantCulture);
+        using var engine = new AlraLix.EngineOperation(host, output, null,
             (message, done, total) =>
             {
                 if (!preparedPlay) Report(message, done, total, LauncherPhase.Verifying);
@@ -707,7 +707,7 @@ public sealed class Controller
         if (engine.StockFailure is AlraLix.StockProblem stock) throw stock;
         if (engine.AccessFailure is { } access)
             throw new UnauthorizedAccessException(access.Message, access);
-        EngineResult result = ParseEngineResult(code, stderr.ToString(), engine.BlockedEntry);
+        EngineResult result = ParseEngineResult(code, output.ToString(), engine.BlockedEntry);
         result.UsesLiveConfig = engine.UsesLiveConfig;
         return result;
     }
@@ -827,14 +827,14 @@ public sealed class Controller
         // concurrent writers from sharing a partial file.
         string temporary = Path.Combine(directory, "metadata-" + Environment.ProcessId + "-" +
             Guid.NewGuid().ToString("N") + ".partial");
-        bool completed = false;
+        bool deleteTemporary = false;
         try
         {
             using (FileStream stream = new(temporary, FileMode.CreateNew, FileAccess.Write, FileShare.None))
             {
                 // Set before writing, so the finally block deletes a partly written file. It is
                 // cleared once the move succeeds, so the final file is kept.
-                completed = true;
+                deleteTemporary = true;
                 stream.Write(bytes); stream.Flush(true);
             }
             Require(Hash(ReadBounded(temporary, bytes.Length)) == Hash(bytes));
@@ -842,12 +842,12 @@ public sealed class Controller
             LaunchSafety.EnsureNoLinks(directory, false); LaunchSafety.EnsureNoLinks(path, true);
             // overwrite is false, so a file that appeared at path after the earlier check makes
             // the move throw instead of being replaced.
-            File.Move(temporary, path, false); completed = false;
+            File.Move(temporary, path, false); deleteTemporary = false;
             Require(Hash(ReadBounded(path, bytes.Length)) == Hash(bytes));
         }
         finally
         {
-            if (completed) { LaunchSafety.EnsureNoLinks(temporary, false); File.Delete(temporary); }
+            if (deleteTemporary) { LaunchSafety.EnsureNoLinks(temporary, false); File.Delete(temporary); }
         }
     }
 

@@ -693,7 +693,7 @@ internal sealed partial class LauncherForm : Form
                 ShowInfo("SWG game files needed", guidance + "\n\n" + problem.Message, details + "\r\n" + problem.Details, repair: repairable ? problem : null);
             }
             // Keep every write/read denial actionable; do not collapse it into a generic mutation failure.
-            else if (failure is ClientFolderWriteException blockedPatch)
+            else if (failure is ClientFolderWriteException)
             {
                 bool safeToCopy = false;
                 // The copy offer is made only when the source is confirmed clean. If the check
@@ -718,8 +718,8 @@ internal sealed partial class LauncherForm : Form
                 // characters so it fits the dialog.
                 string message = failure is InvalidOperationException or IOException ? failure.Message : failure.GetType().Name;
                 if (message.Length > 600) message = message[..600];
-                bool serverOperation = failure is UnsupportedGameException or ClientBackupOrFolderException;
-                ShowInfo("GarteNix client", serverOperation ? message : status + "\n\n" + message + "\n\nClose the game, client setup and other launchers, then RETRY.", details);
+                bool standaloneMessage = failure is UnsupportedGameException or ClientBackupOrFolderException;
+                ShowInfo("GarteNix client", standaloneMessage ? message : status + "\n\n" + message + "\n\nClose the game, client setup and other launchers, then RETRY.", details);
             }
         }
         finally
@@ -919,7 +919,7 @@ internal sealed partial class LauncherForm : Form
         {
             ServerAvailability.Online => Color.FromArgb(72, 197, 124),
             ServerAvailability.Offline => Color.FromArgb(230, 103, 91),
-            _ => Color.FromArgb(210, 186, 122),
+            _ => Gold,
         };
         Fill(g, new(919, 96, 5, 5), statusColor);
         TextAt(g, 1, new(933, 84, 122, 24), ServerStatusClient.Label(serverAvailability), statusColor);

@@ -1,8 +1,8 @@
 namespace SeltaLix;
 
 /// <summary>
-/// Progress callback for launcher download/verify operations. Every field except Message, Done and Total
-/// is additive (init-only, defaulted), so all 3-arg call sites (`(Message, Done, Total)`, Positional) work unchanged.
+/// Progress callback for launcher download/verify operations. Message, Done and Total are positional;
+/// every other field is init-only and defaulted.
 /// An operation may also report the current pipeline phase and that phase's own position.
 /// </summary>
 public sealed record LauncherProgress(string Message, long Done, long Total)

@@ -22,8 +22,8 @@ internal static class LauncherPreferences
     {
         get
         {
-            var roaming = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
-            return Path.Combine(roaming, FolderName);
+            var localAppData = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
+            return Path.Combine(localAppData, FolderName);
         }
     }
 
@@ -254,25 +254,25 @@ internal static class ProgressDisplayTests
         ProgressDisplay display = new();
         display.Update(new LauncherProgress("Checking", 0, 0), 0);
         Need(display.Percent is null);
-        display.Update(Kd(0, 1), 0);
+        display.Update(Downloading(0, 1), 0);
         Need(display.Percent == 0 && display.BytesPerSecond == 0);
         // After 500000 bytes in 1 s the first sample gives exactly 500000 B/s, and 500000 of
         // 1000000 gives 50%.
-        display.Update(Kd(500_000, 1), 1);
+        display.Update(Downloading(500_000, 1), 1);
         Need(display.Percent == 50 && Math.Abs(display.BytesPerSecond - 500000) < 1 &&
              display.Detail.Contains("MB/s") && display.Title("").Contains("1 of 2"));
-        display.Update(Kd(1_000_000, 1), 2);
+        display.Update(Downloading(1_000_000, 1), 2);
         Need(display.Percent == 100);
         // Moving to file 2 restarts the speed even though time keeps going.
-        display.Update(Kd(0, 2), 3);
+        display.Update(Downloading(0, 2), 3);
         Need(display.Percent == 0 && display.BytesPerSecond == 0);
-        display.Update(Kd(500_000, 2), 4);
+        display.Update(Downloading(500_000, 2), 4);
         // Done dropping from 500000 to 0 within the same file is treated as a retry, so the speed
         // goes back to 0.
-        display.Update(Kd(0, 2), 5);
+        display.Update(Downloading(0, 2), 5);
         Need(display.Percent == 0 && display.BytesPerSecond == 0);
         // 2000000 is capped to the file total of 1000000, so Percent stays 100.
-        display.Update(Kd(2_000_000, 1), 6);
+        display.Update(Downloading(2_000_000, 1), 6);
         Need(display.Percent == 100);
         display.Update(new LauncherProgress("Applying", 0, 0) { Phase = LauncherPhase.Applying }, 7);
         Need(display.Percent is null && display.BytesPerSecond == 0);
@@ -285,14 +285,14 @@ internal static class ProgressDisplayTests
         LatestProgress latest = new(71);
         // Only the newest report is kept; one Take returns the last value and a second Take
         // returns null.
-        for (int i = 0; i < 10_000; i++) latest.Report(Kd(i));
+        for (int i = 0; i < 10_000; i++) latest.Report(Downloading(i));
         LatestProgress.Update? drained = latest.Take();
         Need(drained is not null && drained.Operation == 71 && drained.Value.PhaseDone == 9999 &&
              latest.Take() is null);
         Console.WriteLine("PASS phase progress: real per-file 0/50/100%, unknown-total spinner, speed/ETA, retry/file reset, bounded latest-only UI queue");
     }
 
-    internal static LauncherProgress Kd(long done, int item = 1)
+    internal static LauncherProgress Downloading(long done, int item = 1)
     {
         return new LauncherProgress("Downloading", 100_000_000 + done, 200_000_000)
         {
@@ -314,7 +314,7 @@ internal static class ResolutionTests
 
     internal static void Run()
     {
-        Size saved = new(1366, 768), huge = new(3440, 1440), desktop = new(2016, 1134);
+        Size saved = new(1366, 768), huge = new(3440, 1440), custom = new(2016, 1134);
         using (ClientSetupForm form = new(saved, huge,
             new[] { saved, huge }, true))
         {
@@ -337,7 +337,7 @@ internal static class ResolutionTests
             Check(form.SelectedResolution == huge);
             combo.Text = "2016 x 1134";
             save.PerformClick();
-            Check(form.DialogResult == DialogResult.OK && form.SelectedResolution == desktop);
+            Check(form.DialogResult == DialogResult.OK && form.SelectedResolution == custom);
             form.Close();
         }
         byte[] original = Encoding.ASCII.GetBytes(
@@ -356,7 +356,7 @@ internal static class ResolutionTests
         // Setting the same size again must give back the same bytes.
         Check(ResolutionConfig.Set(updated, saved).AsSpan().SequenceEqual(updated));
         string text = "[ClientAudio]\nsoundProvider=\"foo\"";
-        var added = ResolutionConfig.Set(Encoding.ASCII.GetBytes(text), desktop);
+        var added = ResolutionConfig.Set(Encoding.ASCII.GetBytes(text), custom);
         // When no ClientGraphics section exists, one is added at the end using the file's own "\n"
         // line ending.
         Check(Encoding.ASCII.GetString(added) == text + "\n[ClientGraphics]\nscreenWidth=2016\nscreenHeight=1134\n");

@@ -120,13 +120,13 @@ internal static class ServerStatusTests
             // The token is cancelled before the poll starts, so the reader must not be called and
             // the call count stays at 2.
             cancel.Cancel();
-            var reachedOperation = false;
+            var cancelled = false;
             try { await poller.PollAsync(cancel.Token); }
             catch (OperationCanceledException)
             {
-                reachedOperation = true;
+                cancelled = true;
             }
-            Need(reachedOperation && calls == 2);
+            Need(cancelled && calls == 2);
         }
 
         Console.WriteLine("PASS public server status: online/offline/unknown, freshness, malformed/duplicate/redirect/oversize refusal, no overlapping polls, cancellation and retry");
